@@ -37,27 +37,23 @@ namespace HpProtectTools.PTCommon
     {
         private const int SRCCOPY = 0x00CC0020;
         private static readonly Dictionary<IntPtr, IntPtr> s_dictSelected = new Dictionary<IntPtr, IntPtr>();
-        private static readonly Dictionary<IntPtr, uint[]> s_dictPalettes = new Dictionary<IntPtr, uint[]>();
         private static int s_iNextDC = 0;
 
+        /// <summary>
+        /// A 1-bpp DIB section: its pixels (rows of Stride bytes, top row first) and its two-colour palette.
+        /// </summary>
+        private class CDIBSection
+        {
+            public IntPtr pBits;
+            public int iWidth;
+            public int iHeight;
+            public int iStride;
+            public uint[] auiPalette;
+        }
+
+        private static readonly Dictionary<IntPtr, CDIBSection> s_dictSections = new Dictionary<IntPtr, CDIBSection>();
+
         #region libgdiplus
-
-        [StructLayout(LayoutKind.Sequential)]
-        private struct GpRect
-        {
-            public int X, Y, Width, Height;
-        }
-
-        [StructLayout(LayoutKind.Sequential)]
-        private struct GpBitmapData
-        {
-            public uint Width;
-            public uint Height;
-            public int Stride;
-            public int PixelFormat;
-            public IntPtr Scan0;
-            public UIntPtr Reserved;
-        }
 
         [DllImport("gdiplus.dll")]
         private static extern int GdipCreateBitmapFromScan0(int width, int height, int stride, int format, IntPtr scan0, out IntPtr bitmap);
@@ -66,35 +62,38 @@ namespace HpProtectTools.PTCommon
         [DllImport("gdiplus.dll")]
         private static extern int GdipBitmapGetPixel(IntPtr bitmap, int x, int y, out int argb);
         [DllImport("gdiplus.dll")]
-        private static extern int GdipGetImageWidth(IntPtr image, out uint width);
-        [DllImport("gdiplus.dll")]
-        private static extern int GdipGetImageHeight(IntPtr image, out uint height);
-        [DllImport("gdiplus.dll")]
-        private static extern int GdipBitmapLockBits(IntPtr bitmap, ref GpRect rect, int flags, int format, ref GpBitmapData data);
-        [DllImport("gdiplus.dll")]
-        private static extern int GdipBitmapUnlockBits(IntPtr bitmap, ref GpBitmapData data);
-        [DllImport("gdiplus.dll")]
         private static extern int GdipDisposeImage(IntPtr image);
 
         #endregion
 
         public static IntPtr CreateDIBSection(IntPtr hdc, ref BITMAPINFO bmi, uint usage, out IntPtr ppvBits, IntPtr hSection, uint dwOffset)
         {
-            ppvBits = IntPtr.Zero;
-            IntPtr hBitmap;
-            if (GdipCreateBitmapFromScan0(bmi.biWidth, Math.Abs(bmi.biHeight), 0, (int)PixelFormat.Format1bppIndexed, IntPtr.Zero, out hBitmap) != 0)
-                return IntPtr.Zero;
-
-            uint[] auiPalette = {
+            CDIBSection dib = new CDIBSection();
+            dib.iWidth = bmi.biWidth;
+            dib.iHeight = Math.Abs(bmi.biHeight);
+            dib.iStride = ((dib.iWidth + 31) / 32) * 4;
+            dib.pBits = Marshal.AllocHGlobal(dib.iStride * dib.iHeight);
+            for (int i = 0; i < dib.iStride * dib.iHeight; i++)
+                Marshal.WriteByte(dib.pBits, i, 0);
+            dib.auiPalette = new uint[] {
                 0xFF000000u | ((uint)bmi.red0 << 16) | ((uint)bmi.green0 << 8) | bmi.blue0,
                 0xFF000000u | ((uint)bmi.red1 << 16) | ((uint)bmi.green1 << 8) | bmi.blue1 };
+
+            IntPtr hBitmap;
+            if (GdipCreateBitmapFromScan0(dib.iWidth, dib.iHeight, dib.iStride, (int)PixelFormat.Format1bppIndexed, dib.pBits, out hBitmap) != 0)
+            {
+                Marshal.FreeHGlobal(dib.pBits);
+                ppvBits = IntPtr.Zero;
+                return IntPtr.Zero;
+            }
+
             IntPtr pPalette = Marshal.AllocHGlobal(16);
             try
             {
                 Marshal.WriteInt32(pPalette, 0, 0);                        // Flags
                 Marshal.WriteInt32(pPalette, 4, 2);                        // Count
-                Marshal.WriteInt32(pPalette, 8, unchecked((int)auiPalette[0]));
-                Marshal.WriteInt32(pPalette, 12, unchecked((int)auiPalette[1]));
+                Marshal.WriteInt32(pPalette, 8, unchecked((int)dib.auiPalette[0]));
+                Marshal.WriteInt32(pPalette, 12, unchecked((int)dib.auiPalette[1]));
                 GdipSetImagePalette(hBitmap, pPalette);
             }
             finally
@@ -103,8 +102,9 @@ namespace HpProtectTools.PTCommon
             }
             lock (s_dictSelected)
             {
-                s_dictPalettes[hBitmap] = auiPalette;
+                s_dictSections[hBitmap] = dib;
             }
+            ppvBits = dib.pBits;
             return hBitmap;
         }
 
@@ -140,45 +140,31 @@ namespace HpProtectTools.PTCommon
         public static bool BitBlt(IntPtr hdcDest, int nXDest, int nYDest, int nWidth, int nHeight, IntPtr hdcSrc, int nXSrc, int nYSrc, int dwRop)
         {
             IntPtr hDest, hSrc;
-            uint[] auiPalette;
+            CDIBSection dib;
             lock (s_dictSelected)
             {
                 if (dwRop != SRCCOPY || !s_dictSelected.TryGetValue(hdcDest, out hDest) || !s_dictSelected.TryGetValue(hdcSrc, out hSrc)
-                    || !s_dictPalettes.TryGetValue(hDest, out auiPalette))
+                    || !s_dictSections.TryGetValue(hDest, out dib))
                     return false;
             }
 
-            uint uiWidth, uiHeight;
-            GdipGetImageWidth(hDest, out uiWidth);
-            GdipGetImageHeight(hDest, out uiHeight);
-            GpRect rect = new GpRect { X = 0, Y = 0, Width = (int)uiWidth, Height = (int)uiHeight };
-            GpBitmapData data = new GpBitmapData();
-            if (GdipBitmapLockBits(hDest, ref rect, (int)(ImageLockMode.ReadWrite), (int)PixelFormat.Format1bppIndexed, ref data) != 0)
-                return false;
-            try
+            for (int y = 0; y < nHeight; y++)
             {
-                for (int y = 0; y < nHeight; y++)
+                for (int x = 0; x < nWidth; x++)
                 {
-                    for (int x = 0; x < nWidth; x++)
-                    {
-                        int xd = nXDest + x, yd = nYDest + y;
-                        int argb;
-                        if (xd < 0 || yd < 0 || xd >= uiWidth || yd >= uiHeight || GdipBitmapGetPixel(hSrc, nXSrc + x, nYSrc + y, out argb) != 0)
-                            continue;
-                        IntPtr pByte = IntPtr.Add(data.Scan0, yd * data.Stride + xd / 8);
-                        byte byBits = Marshal.ReadByte(pByte);
-                        byte byMask = (byte)(0x80 >> (xd % 8));
-                        if (Distance((uint)argb, auiPalette[1]) < Distance((uint)argb, auiPalette[0]))
-                            byBits |= byMask;
-                        else
-                            byBits &= (byte)~byMask;
-                        Marshal.WriteByte(pByte, byBits);
-                    }
+                    int xd = nXDest + x, yd = nYDest + y;
+                    int argb;
+                    if (xd < 0 || yd < 0 || xd >= dib.iWidth || yd >= dib.iHeight || GdipBitmapGetPixel(hSrc, nXSrc + x, nYSrc + y, out argb) != 0)
+                        continue;
+                    int iOffset = yd * dib.iStride + xd / 8;
+                    byte byBits = Marshal.ReadByte(dib.pBits, iOffset);
+                    byte byMask = (byte)(0x80 >> (xd % 8));
+                    if (Distance((uint)argb, dib.auiPalette[1]) < Distance((uint)argb, dib.auiPalette[0]))
+                        byBits |= byMask;
+                    else
+                        byBits &= (byte)~byMask;
+                    Marshal.WriteByte(dib.pBits, iOffset, byBits);
                 }
-            }
-            finally
-            {
-                GdipBitmapUnlockBits(hDest, ref data);
             }
             return true;
         }
@@ -209,11 +195,16 @@ namespace HpProtectTools.PTCommon
 
         public static bool DeleteObject(IntPtr hObject)
         {
+            CDIBSection dib;
             lock (s_dictSelected)
             {
-                s_dictPalettes.Remove(hObject);
+                if (s_dictSections.TryGetValue(hObject, out dib))
+                    s_dictSections.Remove(hObject);
             }
-            return GdipDisposeImage(hObject) == 0;
+            bool bDeleted = GdipDisposeImage(hObject) == 0;
+            if (dib != null)
+                Marshal.FreeHGlobal(dib.pBits);
+            return bDeleted;
         }
     }
 }

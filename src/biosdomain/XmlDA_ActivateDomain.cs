@@ -462,7 +462,7 @@ namespace BIOSDomain
                         //different domains as are available
                         m_log.LogInformationMessage(GetType().ToString(), "SetOtherDomainPolicy", "DomainInformation for Domain name, " + sDomainName + ", is ActivationState, " + sDomainActState + ".");
                         bool bIsActivated = false;
-                        if (enActivationStateValue.Activated.ToString().ToLowerInvariant() == sDomainActState)
+                        if (enActivationStateValue.Activated.ToString().ToLowerInvariant() == sDomainActState.ToLowerInvariant())
                         {
                             bIsActivated = true;
                         }

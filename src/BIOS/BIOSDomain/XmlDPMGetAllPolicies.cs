@@ -290,7 +290,7 @@ namespace BIOSDomain
                         userNode.AppendChild(tokenPolicyNode);
                     }
                     
-                    XmlNode userSettingsNode = m_xDoc.SelectSingleNode("//" + pt(HpProtectTools.PTCommon.Xml.enNodes.TokenPolicyCollection.ToString()) + "/" + pt(HpProtectTools.PTCommon.Xml.enNodes.UserSettings.ToString()));
+                    XmlNode userSettingsNode = m_xDoc.SelectSingleNode("//" + pt(HpProtectTools.PTCommon.Xml.enNodes.TokenPolicyCollection.ToString()) + "/" + pt(HpProtectTools.PTCommon.Xml.enNodes.UserSettings.ToString()), NSMgr);
                     if (userSettingsNode != null)
                     {
                         userSettingsNode.AppendChild(userNode);
@@ -424,7 +424,7 @@ namespace BIOSDomain
                         {
                             m_log.LogFormatErrorMessage(this.GetType().ToString(), "CreateXMLTokenPolicyNode", "Error creating <Name> node for Password token");
                         }
-                        XmlNode statusNode = m_xDoc.CreateElement(HpProtectTools.PTCommon.Xml.enNodes.Name.ToString(), "schemas-hp-com.ProtectTools.PluginTemplate");
+                        XmlNode statusNode = m_xDoc.CreateElement(HpProtectTools.PTCommon.Xml.enNodes.Status.ToString(), "schemas-hp-com.ProtectTools.PluginTemplate");
                         if (statusNode != null)
                         {
                             if ((abyUserTokenPolicy[1] & 0x01) > 0)
@@ -454,7 +454,7 @@ namespace BIOSDomain
                         {
                             m_log.LogFormatErrorMessage(this.GetType().ToString(), "CreateXMLTokenPolicyNode", "Error creating <Name> node for SmartCard token");
                         }
-                        statusNode = m_xDoc.CreateElement(HpProtectTools.PTCommon.Xml.enNodes.Name.ToString(), "schemas-hp-com.ProtectTools.PluginTemplate");
+                        statusNode = m_xDoc.CreateElement(HpProtectTools.PTCommon.Xml.enNodes.Status.ToString(), "schemas-hp-com.ProtectTools.PluginTemplate");
                         if (statusNode != null)
                         {
                             if ((abyUserTokenPolicy[1] & 0x04) > 0)
@@ -484,7 +484,7 @@ namespace BIOSDomain
                         {
                             m_log.LogFormatErrorMessage(this.GetType().ToString(), "CreateXMLTokenPolicyNode", "Error creating <Name> node for Fingerprint token");
                         }
-                        statusNode = m_xDoc.CreateElement(HpProtectTools.PTCommon.Xml.enNodes.Name.ToString(), "schemas-hp-com.ProtectTools.PluginTemplate");
+                        statusNode = m_xDoc.CreateElement(HpProtectTools.PTCommon.Xml.enNodes.Status.ToString(), "schemas-hp-com.ProtectTools.PluginTemplate");
                         if (statusNode != null)
                         {
                             if ((abyUserTokenPolicy[1] & 0x02) > 0)
@@ -501,6 +501,7 @@ namespace BIOSDomain
                         {
                             m_log.LogFormatErrorMessage(this.GetType().ToString(), "CreateXMLTokenPolicyNode", "Error creating <Status> node for Fingerprint token");
                         }
+                        tokensNode.AppendChild(tokenNode);
                     }
                     else
                     {
@@ -547,7 +548,7 @@ namespace BIOSDomain
                     }
                     else
                     {
-                        domainKeyOverrideNode.InnerText = HpProtectTools.PTCommon.Xml.enSarmOverrideValue.Enabled.ToString();
+                        domainKeyOverrideNode.InnerText = HpProtectTools.PTCommon.Xml.enSarmOverrideValue.Disabled.ToString();
                     }
                 }
                 XmlNode assertedNode = m_xDoc.SelectSingleNode(DpmBiosHpSpareKeyOverrideXpath, NSMgr);
@@ -582,6 +583,10 @@ namespace BIOSDomain
             {
                 m_log.LogInformationMessage(this.GetType().ToString(), "GetDomainPolicy", "Domain Policy not set. Setting to default.");
                 iStatus = SetDefaultDomainPolicy();
+                if (iStatus == 0)
+                {
+                    iStatus = (int)m_wmi.GetSystemPolicy(out aptr);
+                }
             }
 
             if (iStatus == 0)

@@ -71,14 +71,14 @@ namespace HpProtectTools.PTCommon
         public enum enErrorInfo
         {
             EI_SUCCESS = 0,
-            EI_DEFAULT,
-            EI_INVALID_ERROR,
-            EI_HP_XML_ERROR,
-            EI_HP_MODULE_NOT_VERIFIED,
-            EI_COMMUNICATION_ERROR,
-            EI_HP_INPUT_ERROR,
-            EI_MEMORY_ALLOCATION_ERROR,
-            EI_HP_INVALID_PARAM
+            EI_DEFAULT = 1,
+            EI_HP_INVALID_PARAM = 2,            // enHS_RETURN_CODES.PT_INVALID_COMMAND
+            EI_INVALID_ERROR = 3,
+            EI_HP_XML_ERROR = 4,
+            EI_HP_MODULE_NOT_VERIFIED = 5,      // enHS_RETURN_CODES.PT_PROCESS_NOT_HP_SIGNED
+            EI_COMMUNICATION_ERROR = 6,
+            EI_HP_INPUT_ERROR = 7,
+            EI_MEMORY_ALLOCATION_ERROR = 8
         }
     }
 }

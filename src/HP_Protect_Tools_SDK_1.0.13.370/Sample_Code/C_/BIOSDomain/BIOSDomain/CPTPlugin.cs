@@ -61,6 +61,11 @@ namespace BIOSDomain
 	                
 	                if (keyBase != null)
 					{
+	                    foreach (string sSubKey in new string[] { m_sDPMSubKey, m_sDASubKey, m_sAuthSubKey, m_sTCMSubKey })
+	                    {
+	                        enHS_RETURN_CODES hsSubKeyRC = RegisterInterfaceWithDPHost(log, keyBase, sSubKey, sBIOSDomainDLLFullPath);
+	                        hsRC = (hsRC == enHS_RETURN_CODES.PT_OK) ? hsSubKeyRC : hsRC;
+	                    }
 	                    log.LogFormatInformationMessage("BIOSDomain", "RegisterWithDPHost", "Registering BIOS Domain Interfaces completed.");
 	                }
 	                else
