@@ -12,18 +12,13 @@ namespace HpProtectTools.PTCommon.Xml
         ActivationCommand,
         ActivationState,
         Credential,
-        Domain,
-        DomainInformation,
         DomainPolicy,
         MultiFactorRule,
         Name,
         NonHardware,
-        OneStepLogonPolicy,
-        Override,
         PolicyType,
         PublicKeySize,
         SID,
-        SpareKey,
         SpareKeyBlob,
         SSO,
         Status,
@@ -53,8 +48,7 @@ namespace HpProtectTools.PTCommon.Xml
         Name,
         NonHardware,
         SID,
-        User,
-        UserID
+        User
     }
 
     #endregion
@@ -70,9 +64,9 @@ namespace HpProtectTools.PTCommon.Xml
         public const string SpareKey_2_0 = "SpareKey 2.0";
     }
 
-    public enum enTokenAuthStatusValue { Yes, No }
+    public enum enTokenAuthStatusValue { Yes }
 
-    public enum enActivationStateValue { Activated, Deactivated, NotActivated }
+    public enum enActivationStateValue { Activated, Deactivated }
 
     public enum enMultiFactorRuleValue { Any, Two }
 
@@ -81,7 +75,7 @@ namespace HpProtectTools.PTCommon.Xml
     /// <summary>
     /// Values of a policy command; any other value leaves the policy as it is.
     /// </summary>
-    public enum enStatusValueToSet { Enabled, Disabled, NoChange }
+    public enum enStatusValueToSet { Enabled, Disabled }
 
     public enum enSarmOverrideValue { Enabled, Disabled }
 
