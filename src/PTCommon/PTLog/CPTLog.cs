@@ -14,6 +14,7 @@ namespace HpProtectTools.PTLog
         private static readonly CPTLog s_log = new CPTLog();
         private static readonly object s_lock = new object();
         private const string m_sLogFileName = "BIOSDomain.log";
+        private static readonly string s_sLogFile = LogFile();
 
         #endregion
 
@@ -77,17 +78,25 @@ namespace HpProtectTools.PTLog
             }
         }
 
+        /// <summary>
+        /// The log file in the logging location, whose folder is created once.
+        /// </summary>
+        private static string LogFile()
+        {
+            string sLogPath = string.Empty;
+            SetLoggingLocation(ref sLogPath);
+            return Path.Combine(sLogPath, m_sLogFileName);
+        }
+
         private static void Write(string sLevel, string sClass, string sMethod, string sText)
         {
             try
             {
-                string sLogPath = string.Empty;
-                SetLoggingLocation(ref sLogPath);
                 string sLine = string.Format("{0:yyyy-MM-dd HH:mm:ss.fff} [{1}] {2} {3}.{4}: {5}{6}",
                     DateTime.Now, System.Threading.Thread.CurrentThread.ManagedThreadId, sLevel, sClass, sMethod, sText, Environment.NewLine);
                 lock (s_lock)
                 {
-                    File.AppendAllText(Path.Combine(sLogPath, m_sLogFileName), sLine);
+                    File.AppendAllText(s_sLogFile, sLine);
                 }
             }
             catch (Exception)
