@@ -521,6 +521,7 @@ namespace BIOSDomain
                     if (userList.Count > 0)
                     {
                         //we have existing data that we may need to delete
+                        uint dwFirstError = CBiosWmi.ERROR_SUCCESS;
                         foreach (var ptUser in userList)
                         {
                             //Check if SID and domain are in user list sent down, we only delete if it is not in the redo authorization list
@@ -546,8 +547,10 @@ namespace BIOSDomain
                             {
                                 m_log.LogFormatErrorMessage(GetType().ToString(), "DeleteObsoleteBIOSUsers",
                                 "Failed to delete user: {0}.  RetCode: 0x{1:X}", sPtUserNameString, dwResult);
+                                dwFirstError = (dwFirstError == CBiosWmi.ERROR_SUCCESS) ? dwResult : dwFirstError;
                             }
                         }
+                        dwResult = (dwFirstError == CBiosWmi.ERROR_SUCCESS) ? dwResult : dwFirstError;
                     }
                     else
                     {

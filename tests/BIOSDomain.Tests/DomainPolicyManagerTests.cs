@@ -96,9 +96,14 @@ namespace BIOSDomain.Tests
             Assert.Equal(2, users.Count);
             Assert.Equal("S-1-5-21-7-1001", users[0].SelectSingleNode("pt:UserID/pt:SID", nsMgr).InnerText);
             Assert.Equal("Two", users[0].SelectSingleNode("pt:MultiFactorRule", nsMgr).InnerText);
-            Assert.Equal(new[] { "Password Enabled SmartCard Enabled Fingerprint Disabled", "Password Disabled SmartCard Disabled Fingerprint Enabled" },
+            Assert.Equal(new[] { "Password Enabled", "SmartCard Enabled", "Fingerprint Disabled", "Password Disabled", "SmartCard Disabled", "Fingerprint Enabled" },
                 Tokens(oOutput));
             Assert.Equal("Any", users[1].SelectSingleNode("pt:MultiFactorRule", nsMgr).InnerText);
+
+            // a BIOS that answers its system policy with no bytes: an error, not a report without the users
+            SetBios("<SpareKeyFeatures>01000000</SpareKeyFeatures><SystemPolicy></SystemPolicy>" + User("S-1-5-21-7-1001", "alice"));
+            Assert.Equal((int)enHS_RETURN_CODES.PT_EXCEPTION, Get(enPTANCommand_HP.eDPM_GET_ALL_POLICIES, out oOutput, out sError));
+            Assert.Contains("Exception", sError);
         }
 
         [Fact]
@@ -118,6 +123,14 @@ namespace BIOSDomain.Tests
             XmlNamespaceManager nsMgr = Load(oOutput, out xDoc);
             Assert.Equal("Disabled", xDoc.SelectSingleNode("//pt:SSO/pt:Status", nsMgr).InnerText);
             Assert.Equal("Two", xDoc.SelectSingleNode("//pt:User/pt:MultiFactorRule", nsMgr).InnerText);
+
+            // one-step logon not written (no system policy, or none that can be read): the failure is reported and no user changes
+            foreach (string sPolicy in new[] { string.Empty, "<SystemPolicy></SystemPolicy>" })
+            {
+                SetBios(sPolicy + "<SpareKeyFeatures>02000100</SpareKeyFeatures>" + User("S-1-5-21-7-1001", "alice"));
+                Assert.NotEqual(0, Set(enPTANCommand_HP.eDPM_SET_ALL_POLICIES, string.Format(SetAllPoliciesInput, "BIOS", string.Empty), out sError));
+                Assert.Equal("0001", BiosValue("/BIOS/User/@Policy"));
+            }
         }
 
         [Fact]

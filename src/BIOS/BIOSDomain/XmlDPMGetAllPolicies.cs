@@ -172,6 +172,8 @@ namespace BIOSDomain
                 {
                     string sErr = "Exception: occurred" + ex.Message;
                     m_log.LogErrorMessage(this.GetType().ToString(), "GetAllPolicies", sErr);
+                    iStatus = 18;
+                    pbstrError = sErr;
                 }
 
             }
@@ -443,7 +445,9 @@ namespace BIOSDomain
                         }
                         nameNode = null;
                         statusNode = null;
+                        tokensNode.AppendChild(tokenNode);
                         // Smart Card Token
+                        tokenNode = m_xDoc.CreateElement(HpProtectTools.PTCommon.Xml.enNodes.Token.ToString(), "schemas-hp-com.ProtectTools.PluginTemplate");
                         nameNode = m_xDoc.CreateElement(HpProtectTools.PTCommon.Xml.enNodes.Name.ToString(), "schemas-hp-com.ProtectTools.PluginTemplate");
                         if (nameNode != null)
                         {
@@ -473,7 +477,9 @@ namespace BIOSDomain
                         }
                         nameNode = null;
                         statusNode = null;
+                        tokensNode.AppendChild(tokenNode);
                         // Fingerprint Token
+                        tokenNode = m_xDoc.CreateElement(HpProtectTools.PTCommon.Xml.enNodes.Token.ToString(), "schemas-hp-com.ProtectTools.PluginTemplate");
                         nameNode = m_xDoc.CreateElement(HpProtectTools.PTCommon.Xml.enNodes.Name.ToString(), "schemas-hp-com.ProtectTools.PluginTemplate");
                         if (nameNode != null)
                         {

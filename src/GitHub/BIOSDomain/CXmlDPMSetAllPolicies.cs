@@ -201,7 +201,8 @@ namespace BIOSDomain
                 uiResult = SetDomainPolicy();
 
                 // Call CXmlBaseForBIOSDomain.SetSpareKeyPolicy()
-                uiResult = base.SetSpareKeyPolicy();
+                uiCurrentResult = base.SetSpareKeyPolicy();
+                uiResult = (uiResult == 0 ? uiCurrentResult : uiResult);
 
                 // Update any user data in the System BIOS
                 if (uiResult == 0)
@@ -298,6 +299,7 @@ namespace BIOSDomain
             catch (Exception e)
             {
                 m_log.LogFormatErrorMessage(this.GetType().ToString(), "SetDomainPolicy", "Exception occurred: '{0}'", e.Message);
+                hResult = unchecked((uint)0xFF);
             }
 
             m_log.LogFormatTraceOutMessage(this.GetType().ToString(), "SetDomainPolicy", "Completed with {0}", hResult);

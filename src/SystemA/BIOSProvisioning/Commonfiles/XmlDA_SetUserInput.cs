@@ -297,6 +297,7 @@ namespace BIOSDomain
                         // iterate as long as there are more users
                         if (Users.Count > 0)
                         {
+                            uint FirstErrorCode = 0;
                             foreach (KeyValuePair<string, CPTBiosUser> u in Users)
                             {
                                 // Convert the SecureString Name to a Char Array
@@ -314,8 +315,10 @@ namespace BIOSDomain
                                 else
                                 {
                                     m_log.LogFormatErrorMessage(GetType().ToString(), "DeleteAllBIOSUsers", "Failed to delete User: {0}.  RetCode: 0x{1:X}", UserAccountName, RetCode);
+                                    FirstErrorCode = (FirstErrorCode == 0) ? RetCode : FirstErrorCode;
                                 }
                             }
+                            RetCode = (FirstErrorCode == 0) ? RetCode : FirstErrorCode;
                         }
                         else
                         {
