@@ -27,7 +27,7 @@ namespace BIOSDomain
 			m_log.LogTraceInMessage( GetType().ToString(), "Get", " Started with command:" + eCommand.ToString());
 
 			int rc = 0;
-			plResult = 255;
+			plResult = (int)enHS_RETURN_CODES.PT_UNKNOWN;
 			pbstrError = "";
 			oVarOutput = null;
 
@@ -84,7 +84,7 @@ namespace BIOSDomain
 							}
 							else
 							{
-								plResult = 28;
+								plResult = (int)enHS_RETURN_CODES.PT_NULL_OBJECT;
 								pbstrError = "Unable to instantiate CXmlAUTH object";
 								m_log.LogFormatErrorMessage(this.GetType().ToString(), "Get", "Error: {0}, '{1}'", plResult.ToString("X"), pbstrError);
 							}
@@ -125,21 +125,21 @@ namespace BIOSDomain
 					}
 					else
 					{
-						plResult = 2;
+						plResult = (int)enHS_RETURN_CODES.PT_INVALID_COMMAND;
 						pbstrError = "Invalid command: " + eCommand.ToString();
 						m_log.LogErrorMessage( GetType().ToString(), "Get", pbstrError );
 					}                    
 				}
 				else
 				{
-					plResult = -2130771963;
+					plResult = (int)enHS_RETURN_CODES.PT_ACCESS_DENIED;
 					pbstrError = "Calling process is not validly signed by IXVEVO.";
 					m_log.LogErrorMessage(GetType().ToString(), "Get", pbstrError);
 				}
 			}
 			catch ( Exception e )
 			{
-				plResult = 18;
+				plResult = (int)enHS_RETURN_CODES.PT_EXCEPTION;
 				pbstrError = e.Message + " " + plResult.ToString("X");
 				m_log.LogErrorMessage( GetType().ToString(), "Get", "Exception: " + pbstrError );
 			}

@@ -32,7 +32,7 @@ namespace BIOSDomain
 			UInt32 rc = 0;
 			varOutput = "";
 			pvarReserved = 0;
-			plResult = 255;
+			plResult = (int)enHS_RETURN_CODES.PT_UNKNOWN;
 			pbstrError = "";
 
 			try
@@ -54,7 +54,7 @@ namespace BIOSDomain
 							}
 							catch (Exception e)
 							{
-								plResult = 18;
+								plResult = (int)enHS_RETURN_CODES.PT_EXCEPTION;
 								pbstrError = "Exception occurred: " + e.Message;
 								m_log.LogErrorMessage(GetType().ToString(), "Get", pbstrError);
 							}
@@ -62,21 +62,21 @@ namespace BIOSDomain
 
 						default:
 							pbstrError = "Unrecognized command: " + eCommand.ToString();
-							plResult = 2;
+							plResult = (int)enHS_RETURN_CODES.PT_INVALID_COMMAND;
 							m_log.LogErrorMessage( GetType().ToString(), "Get", pbstrError );
 							break;
 					}
 				}
 				else
 				{
-					plResult = -2130771963;
+					plResult = (int)enHS_RETURN_CODES.PT_ACCESS_DENIED;
 					pbstrError = "Calling process is not validly signed by IXVEVO.";
 					m_log.LogErrorMessage(GetType().ToString(), "Get", pbstrError);
 				}
 			}
 			catch ( Exception e )
 			{
-				plResult = 18;
+				plResult = (int)enHS_RETURN_CODES.PT_EXCEPTION;
 				pbstrError = "Exception occurred: " + e.Message;
 				m_log.LogErrorMessage( GetType().ToString(), "Get", pbstrError );
 			}
@@ -90,7 +90,7 @@ namespace BIOSDomain
 			m_log.LogTraceInMessage( GetType().ToString(), "Set", "Started with " + eCommand.ToString() );
 
 			UInt32 rc = 0;
-			plResult = 255;
+			plResult = (int)enHS_RETURN_CODES.PT_UNKNOWN;
 			pbstrError = "";
 			opvarReserved = 0;
 			ovarOutput = null;
@@ -113,7 +113,7 @@ namespace BIOSDomain
 							}
 							catch (Exception e)
 							{
-								plResult = 18;
+								plResult = (int)enHS_RETURN_CODES.PT_EXCEPTION;
 								pbstrError = "An Exception occurred: with Command eDA_ACTIVATE_DOMAIN " + e.Message;
 								m_log.LogErrorMessage(GetType().ToString(), "Set", pbstrError);
 							}
@@ -128,14 +128,14 @@ namespace BIOSDomain
 							}
 							catch (Exception e)
 							{
-								plResult = 18;
+								plResult = (int)enHS_RETURN_CODES.PT_EXCEPTION;
 								pbstrError = "An Exception occurred: with Command eDA_SET_USER " + e.Message;
 								m_log.LogErrorMessage(GetType().ToString(), "Set", pbstrError);
 							}
 							break;
 
 						default:
-							plResult = 2;
+							plResult = (int)enHS_RETURN_CODES.PT_INVALID_COMMAND;
 							pbstrError = "Unrecognized command: " + eCommand.ToString();
 							m_log.LogErrorMessage(GetType().ToString(), "Set", pbstrError);
 							break;
@@ -143,14 +143,14 @@ namespace BIOSDomain
 				}
 				else
 				{
-					plResult = -2130771963;
+					plResult = (int)enHS_RETURN_CODES.PT_ACCESS_DENIED;
 					pbstrError = "Calling process is not validly signed by IXVEVO.";
 					m_log.LogErrorMessage(GetType().ToString(), "Set", pbstrError);
 				}
 			}
 			catch ( Exception e )
 			{
-				plResult = 18;
+				plResult = (int)enHS_RETURN_CODES.PT_EXCEPTION;
 				pbstrError = "An Exception occurred: " + e.Message;
 				m_log.LogErrorMessage( GetType().ToString(), "Set", pbstrError );
 			}

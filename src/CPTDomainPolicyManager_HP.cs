@@ -63,7 +63,7 @@ namespace BIOSDomain
 			UInt32 rc = 0;
 			varOutput = "";
 			pvarReserved = 0;
-			plResult = 255;
+			plResult = (int)enHS_RETURN_CODES.PT_UNKNOWN;
 			pbstrError = "";
 
 			try
@@ -141,7 +141,7 @@ namespace BIOSDomain
                             }
                             catch (Exception e)
                             {
-                                plResult = 18;
+                                plResult = (int)enHS_RETURN_CODES.PT_EXCEPTION;
                                 pbstrError = "Exception occurred: " + e.Message;
                                 this.m_log.LogErrorMessage(this.GetType().ToString(), "Get", pbstrError);
                             }
@@ -164,21 +164,21 @@ namespace BIOSDomain
                             catch (Exception e)
                             {
                                 pbstrError = "Exception: " + e.Message;
-                                plResult = 18;
+                                plResult = (int)enHS_RETURN_CODES.PT_EXCEPTION;
                                 this.m_log.LogErrorMessage(this.GetType().ToString(), "Get", pbstrError);
                             }
                             break;
 
 						default:
 							pbstrError = "Unrecognized command: " + eCommand.ToString();
-							plResult = 2;
+							plResult = (int)enHS_RETURN_CODES.PT_INVALID_COMMAND;
 							m_log.LogErrorMessage( GetType().ToString(), "Get", pbstrError );
 							break;
 					}
 				}
 				else
 				{
-					plResult = -2130771963;
+					plResult = (int)enHS_RETURN_CODES.PT_ACCESS_DENIED;
 					pbstrError = "Calling process is not validly signed by IXVEVO.";
 					m_log.LogErrorMessage(GetType().ToString(), "Get", pbstrError);
 				}
@@ -186,7 +186,7 @@ namespace BIOSDomain
 			}
 			catch ( Exception e )
 			{
-				plResult = 18;
+				plResult = (int)enHS_RETURN_CODES.PT_EXCEPTION;
 				pbstrError = "Exception occurred: " + e.Message;
 				m_log.LogErrorMessage( GetType().ToString(), "Get", pbstrError );
 			}
@@ -206,7 +206,7 @@ namespace BIOSDomain
 				// Let's get the capabilities in the background
 				Interlocked.Exchange(ref s_iCapsGot, GOT_CAPS_ALREADY);
 				TimeSpan Arg2 = DateTime.Now - s_timeSinceStart;
-				if ((iMsToWait = 240000 - (int) Arg2.TotalMilliseconds) < 0) 
+				if ((iMsToWait = MAX_WAIT_DURATION_AT_BOOT - (int) Arg2.TotalMilliseconds) < 0) 
 				{
 					iMsToWait = 0;
 				}
@@ -275,7 +275,7 @@ namespace BIOSDomain
 			m_log.LogTraceInMessage( GetType().ToString(), "Set", "Started with " + eCommand.ToString() );
 
 			UInt32 rc = 0;
-			plResult = 255;
+			plResult = (int)enHS_RETURN_CODES.PT_UNKNOWN;
 			pbstrError = "";
 			opvarReserved = 0;
 			ovarOutput = null;
@@ -341,7 +341,7 @@ namespace BIOSDomain
                                     }
                                     else
                                     {
-                                        plResult = -2130771712;
+                                        plResult = (int)enHS_RETURN_CODES.PT_INVALID_XML;
                                         pbstrError = "Invalid XML" + dpmSetAllPolicies.ValidationError;
                                         m_log.LogErrorMessage(GetType().ToString(), "Set", pbstrError);
                                     }
@@ -349,13 +349,13 @@ namespace BIOSDomain
                             }
                             catch (Exception e)
                             {
-                                plResult = 18;
+                                plResult = (int)enHS_RETURN_CODES.PT_EXCEPTION;
                                 pbstrError = "An Exception occurred: with Command eDPM_SET_ALL_POLICIES " + e.Message;
                                 m_log.LogErrorMessage(GetType().ToString(), "Set", pbstrError);
                             }
                             break;
                         default:
-                            plResult = 2;
+                            plResult = (int)enHS_RETURN_CODES.PT_INVALID_COMMAND;
                             pbstrError = "Unrecognized command: " + eCommand.ToString();
                             m_log.LogErrorMessage(GetType().ToString(), "Set", pbstrError);
                             break;
@@ -363,14 +363,14 @@ namespace BIOSDomain
 				}
 				else
 				{
-					plResult = -2130771963;
+					plResult = (int)enHS_RETURN_CODES.PT_ACCESS_DENIED;
 					pbstrError = "Calling process is not validly signed by IXVEVO.";
 					m_log.LogErrorMessage(GetType().ToString(), "Get", pbstrError);
 				}
 			}
 			catch ( Exception e )
 			{
-				plResult = 18;
+				plResult = (int)enHS_RETURN_CODES.PT_EXCEPTION;
 				pbstrError = "An Exception occurred: " + e.Message;
 				m_log.LogErrorMessage( GetType().ToString(), "Set", pbstrError );
 			}

@@ -124,7 +124,7 @@ namespace BIOSDomain
         {
             m_log.LogTraceInMessage(this.GetType().ToString(), "GetCapabilities", "Started");
 
-            int hResult = 255;
+            int hResult = (int)enHS_RETURN_CODES.PT_UNKNOWN;
 
             if (GetCapabilitiesOutputDefault())
             {
@@ -151,7 +151,7 @@ namespace BIOSDomain
                         }
                         else
                         {
-                            hResult = unchecked((int)0x80FF0100);
+                            hResult = (int)enHS_RETURN_CODES.PT_INVALID_XML;
                             m_log.LogErrorMessage(this.GetType().ToString(), "GetCapabilities", "XML failed validation: " + this.ValidationError);
                             if (this.prop_bSaveXML)
                             {
@@ -203,7 +203,7 @@ namespace BIOSDomain
         {
             m_log.LogTraceInMessage(this.GetType().ToString(), "GetSpareKeyVersion", "Started");
 
-            int hResult = 255;
+            int hResult = (int)enHS_RETURN_CODES.PT_UNKNOWN;
 
             if (null != m_wmi)
             {
@@ -264,7 +264,7 @@ namespace BIOSDomain
         /// <returns></returns>
         private int SetDefaultHPSpareKey()
         {
-            int hResult = 0x1C;
+            int hResult = (int)enHS_RETURN_CODES.PT_NULL_OBJECT;
             byte[] byReq = new byte[4] { 0x03, 0x00, 0x00, 0x00 };
             hResult = unchecked((int)m_wmi.SetHPSpareKeyFeatures(byReq));
             if (0 != hResult)
@@ -326,7 +326,7 @@ namespace BIOSDomain
                 else
                 {
                     m_log.LogFormatErrorMessage(this.GetType().ToString(), "SetTokenSupport", "Error selecting Tokens node");
-                    iResult = unchecked((int)0x80FF0100); //E_INPUT_XML_INVALID
+                    iResult = (int)enHS_RETURN_CODES.PT_INVALID_XML; //E_INPUT_XML_INVALID
                 }
             }
             catch (Exception e)
@@ -355,10 +355,10 @@ namespace BIOSDomain
 
             try
             {
-                XmlNode xnToken = m_xDoc.CreateElement((enNodes.Token).ToString(), "schemas-hp-com.ProtectTools.PluginTemplate");
+                XmlNode xnToken = m_xDoc.CreateElement((enNodes.Token).ToString(), m_sNamespace);
                 if (null != xnToken)
                 {
-                    XmlNode xnName = m_xDoc.CreateElement((enNodes.Name).ToString(), "schemas-hp-com.ProtectTools.PluginTemplate");
+                    XmlNode xnName = m_xDoc.CreateElement((enNodes.Name).ToString(), m_sNamespace);
                     if (null != xnName)
                     {
                         xnName.InnerText = sToken;
@@ -367,7 +367,7 @@ namespace BIOSDomain
                         //If SpareKey, add the version information from BIOS
                         if (sToken.ToLowerInvariant() == TokenNameValue.SpareKey.ToLowerInvariant())
                         {
-                            XmlNode xnVersion = m_xDoc.CreateElement((enNodes.Version).ToString(), "schemas-hp-com.ProtectTools.PluginTemplate");
+                            XmlNode xnVersion = m_xDoc.CreateElement((enNodes.Version).ToString(), m_sNamespace);
                             if (null != xnVersion)
                             {
                                 xnVersion.InnerText = this.prop_sHPSpareKeyVersion;
@@ -377,7 +377,7 @@ namespace BIOSDomain
                             else
                             {
                                 m_log.LogFormatErrorMessage(this.GetType().ToString(), "AddTokenNode", "Error creating Version node for SpareKey token");
-                                iResult = unchecked((int)0x80FF0100);
+                                iResult = (int)enHS_RETURN_CODES.PT_INVALID_XML;
                                 bOkToAdd = false;
                             }
                         }
@@ -391,13 +391,13 @@ namespace BIOSDomain
                     else
                     {
                         m_log.LogFormatErrorMessage(this.GetType().ToString(), "AddTokenNode", "Error creating Name node for {0} token", sToken);
-                        iResult = unchecked((int)0x80FF0100);
+                        iResult = (int)enHS_RETURN_CODES.PT_INVALID_XML;
                     }
                 }
                 else
                 {
                     m_log.LogFormatErrorMessage(this.GetType().ToString(), "AddTokenNode", "Error creating Token node for {0} token", sToken);
-                    iResult = unchecked((int)0x80FF0100);
+                    iResult = (int)enHS_RETURN_CODES.PT_INVALID_XML;
                 }
             }
             catch (Exception e)

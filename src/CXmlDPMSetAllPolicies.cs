@@ -92,7 +92,7 @@ namespace BIOSDomain
                 }
                 else
                 {
-                    iResult = unchecked((int)0x80FF0100);
+                    iResult = (int)enHS_RETURN_CODES.PT_INVALID_XML;
                     sResult = base.ValidationError;
                     m_log.LogFormatErrorMessage(this.GetType().ToString(), "DoInit", "XML file is invalid: {0} ", base.ValidationError);
                     if (this.prop_bSaveXML)
@@ -188,7 +188,7 @@ namespace BIOSDomain
         {
             m_log.LogTraceInMessage(this.GetType().ToString(), "SetSystemPolicy", "Started");
 
-            uint uiResult = unchecked((uint)0xFF);
+            uint uiResult = 0xFF;
             uint uiCurrentResult = 0;
             if (!m_lstDomainNames.Contains(CDomainValue.enKnown.BIOS.ToString().ToLowerInvariant()))
             {
@@ -217,7 +217,7 @@ namespace BIOSDomain
                             {
                                 m_log.LogFormatInformationMessage(this.GetType().ToString(), "SetSystemPolicy", "Successfully set token policy for PT User '{0}' in BIOS Domain", ptUser.prop_sDisplayUserName);
                             }
-                            else if (uiCurrentResult == unchecked((uint)0x25))
+                            else if (uiCurrentResult == (uint)PTBiosUserReasonCodes.PT_BIOS_USER_NOT_EXISTS)
                             // User not found
                             {
                                 m_log.LogFormatInformationMessage(this.GetType().ToString(), "SetSystemPolicy", "PT User '{0}' does not exist in BIOS Domain", ptUser.prop_sDisplayUserName);
@@ -299,7 +299,7 @@ namespace BIOSDomain
             catch (Exception e)
             {
                 m_log.LogFormatErrorMessage(this.GetType().ToString(), "SetDomainPolicy", "Exception occurred: '{0}'", e.Message);
-                hResult = unchecked((uint)0xFF);
+                hResult = 0xFF;
             }
 
             m_log.LogFormatTraceOutMessage(this.GetType().ToString(), "SetDomainPolicy", "Completed with {0}", hResult);

@@ -218,7 +218,7 @@ namespace BIOSDomain
                         if (abyPolicyData[0] == 0x00 ||
                             abyPolicyData[0] == 0x01)
                         {
-                            abyPolicyData[1] = 0x01; //bIsUIActivated=true;    
+                            abyPolicyData[1] = BIOS_DOM_ACTIVATED_BIT; //bIsUIActivated=true;    
                             if (m_wmi.prop_bUUKCapability)
                             {
                                 SetOtherDomainPolicy(ref abyPolicyData[1]);
@@ -238,7 +238,7 @@ namespace BIOSDomain
                         }
                         else
                         {
-                            iResult = 2;
+                            iResult = (int)enHS_RETURN_CODES.PT_INVALID_COMMAND;
                             pbstrError = "Invalid OneStepLogonPolicy command value: '" +
                                          prop_sOneStepLogonPolicyCommand + "'";
                             m_log.LogErrorMessage(GetType().ToString(), "ActivateDomain", pbstrError);
@@ -274,17 +274,17 @@ namespace BIOSDomain
                                                                               ptUser.prop_sDisplayUserName);
                                             AddUserToOutputXML(ptUser.prop_sSID, ref xmlOutput);
                                         }
-                                        else if (enAddResult == 36) // fail silently
+                                        else if (enAddResult == (int)PTBiosUserReasonCodes.PT_BIOS_USER_EXISTS) // fail silently
                                         {
                                             string sMsg = string.Format(CultureInfo.CurrentCulture,
                                                                         "PT User '{0}' already exists in BIOS Domain",
                                                                         ptUser.prop_sDisplayUserName);
                                             m_log.LogFormatInformationMessage(GetType().ToString(), "ActivateDomain",
                                                                               sMsg);
-                                            iResult = (iResult == CBiosWmi.ERROR_SUCCESS) ? 9 : iResult;
+                                            iResult = (iResult == CBiosWmi.ERROR_SUCCESS) ? (int)enHS_RETURN_CODES.PT_USER_ALREADY_EXIST : iResult;
                                             pbstrError = (string.IsNullOrEmpty(pbstrError)) ? sMsg : pbstrError;
                                         }
-                                        else if (enAddResult == 50) // fail silently
+                                        else if (enAddResult == (int)PTBiosUserReasonCodes.PT_BIOS_USE_STRUCT_FULL) // fail silently
                                         {
                                             string sMsg = string.Format(CultureInfo.CurrentCulture,
                                                                         "PT User '{0}' not added. Max users already exist in BIOS Domain",
@@ -327,7 +327,7 @@ namespace BIOSDomain
                             m_log.LogErrorMessage(GetType().ToString(), "ActivateDomain", pbstrError);
                         }
                         //if iResult is ERROR_INSUFFICIENT... in the above context, come back as ok
-                        if (iResult == 50)
+                        if (iResult == (int)PTBiosUserReasonCodes.PT_BIOS_USE_STRUCT_FULL)
                         {
                             iResult = CBiosWmi.ERROR_SUCCESS;
                             pbstrError = null;
@@ -360,7 +360,7 @@ namespace BIOSDomain
                             }
                             else
                             {
-                                iResult = -2130771712;
+                                iResult = (int)enHS_RETURN_CODES.PT_INVALID_XML;
                                 pbstrError = "Deactivate: Could not remove UserPolicy node from output XML. SystemPolicy or UserPolicy node not found";
                                 m_log.LogErrorMessage(GetType().ToString(), "ActivateDomain", pbstrError);
                             }
@@ -374,7 +374,7 @@ namespace BIOSDomain
                         break;
    
                     default:
-                        iResult = 2;
+                        iResult = (int)enHS_RETURN_CODES.PT_INVALID_COMMAND;
                         m_log.LogErrorMessage(GetType().ToString(), "ActivateDomain",
                                               "Invalid Command: " + sActivationCommand);
                         break;
@@ -382,7 +382,7 @@ namespace BIOSDomain
             }
             else
             {
-                iResult = -2130771712;
+                iResult = (int)enHS_RETURN_CODES.PT_INVALID_XML;
                 pbstrError = ValidationError;
                 m_log.LogFormatErrorMessage(GetType().ToString(), "ActivateDomain",
                                             "XML file is invalid: {0} ", pbstrError);
@@ -509,7 +509,7 @@ namespace BIOSDomain
 /// <returns>0 on success, otherwise an error code</returns>
 	    public uint DeleteObsoleteBIOSUsers()
         {
-            uint dwResult = 255;
+            uint dwResult = (uint)enHS_RETURN_CODES.PT_UNKNOWN;
 
             m_log.LogTraceInMessage(GetType().ToString(), "DeleteObsoleteBIOSUsers", "Started DeleteAllBIOSUsers");
             try
@@ -562,7 +562,7 @@ namespace BIOSDomain
             catch (Exception e)
             {
                 m_log.LogErrorMessage(GetType().ToString(), "DeleteObsoleteBIOSUsers", "Exception occurred: " + e.Message);
-                dwResult = 18;
+                dwResult = (uint)enHS_RETURN_CODES.PT_EXCEPTION;
             }
 
             m_log.LogFormatTraceOutMessage(GetType().ToString(), "DeleteObsoleteBIOSUsers",
@@ -601,13 +601,13 @@ namespace BIOSDomain
                 XmlNode userPolicyNode = xmlOutput.SelectSingleNode("//" + pt(enNodes.UserPolicy.ToString()), NSMgr);
                 if (userPolicyNode != null)
                 {
-                    XmlNode userNode = xmlOutput.CreateElement(enNodes.User.ToString(), "schemas-hp-com.ProtectTools.PluginTemplate");
+                    XmlNode userNode = xmlOutput.CreateElement(enNodes.User.ToString(), m_sNamespace);
                     if (userNode != null)
                     {
-                        XmlNode userIDNode = xmlOutput.CreateElement(enNodes.UserID.ToString(), "schemas-hp-com.ProtectTools.PluginTemplate");
+                        XmlNode userIDNode = xmlOutput.CreateElement(enNodes.UserID.ToString(), m_sNamespace);
                         if (userIDNode != null)
                         {
-                            XmlNode SIDNode = xmlOutput.CreateElement(enNodes.SID.ToString(), "schemas-hp-com.ProtectTools.PluginTemplate");
+                            XmlNode SIDNode = xmlOutput.CreateElement(enNodes.SID.ToString(), m_sNamespace);
                             if (SIDNode != null)
                             {
                                 SIDNode.InnerText = sSID;

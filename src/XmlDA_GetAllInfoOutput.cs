@@ -235,7 +235,7 @@ namespace BIOSDomain
                 }
                 else
                 {
-                    piRet = -2130771712;
+                    piRet = (int)enHS_RETURN_CODES.PT_INVALID_XML;
                     m_log.LogErrorMessage(GetType().ToString(), "GetAllInfo", "XML failed validation: " + ValidationError);
                     if (prop_bSaveXML)
                     {
@@ -259,7 +259,7 @@ namespace BIOSDomain
         {
             m_log.LogFormatTraceInMessage(GetType().ToString(), "IsBIOSDomainActivated", "Started");
             bool bRetVal = false;
-            uint dwResult = 255;
+            uint dwResult = (uint)enHS_RETURN_CODES.PT_UNKNOWN;
             m_log.LogInformationMessage(GetType().ToString(), "IsBIOSDomainActivated", "Getting list of Users in BIOS Domain");
             //The List of PT User Objects must be greater than zero to be activated
             if (PTBIOSUserCount > 0)

@@ -183,7 +183,7 @@ namespace BIOSDomain
                                 else if ((uint)retByte == (uint)PTBiosUserReasonCodes.PT_BIOS_USER_EXISTS)
                                 {
                                     m_log.LogFormatInformationMessage(GetType().ToString(), "SetUserInput", "PT User '{0}' already exists in BIOS Domain", ptUser.prop_sDisplayUserName);
-                                    Res = (Res == 0) ? 9 : Res;
+                                    Res = (Res == 0) ? (int)enHS_RETURN_CODES.PT_USER_ALREADY_EXIST : Res;
                                 }
                                 else if ((uint)retByte == (uint)PTBiosUserReasonCodes.PT_BIOS_USE_STRUCT_FULL)
                                 {
@@ -216,7 +216,7 @@ namespace BIOSDomain
                             {
                                 sErrText = string.Format("PT User '{0}' does not exist in BIOS  Domain. Edit failed.", ptUser.prop_sDisplayUserName);
                                 m_log.LogFormatInformationMessage(GetType().ToString(), "SetUserInput", sErrText);
-                                Res = (Res == 0) ? 33 : Res;
+                                Res = (Res == 0) ? (int)enHS_RETURN_CODES.PT_USER_DOES_NOT_EXIST : Res;
                                 pbstrError = (string.IsNullOrEmpty(pbstrError)) ? sErrText : pbstrError;
                             }
                             else
@@ -240,7 +240,7 @@ namespace BIOSDomain
                             else if ((uint)retByte == (uint)PTBiosUserReasonCodes.PT_BIOS_USER_NOT_EXISTS)
                             {
                                 m_log.LogFormatInformationMessage(GetType().ToString(), "SetUserInput", "PT User '{0}' does not exist in BIOS Domain.  Remove failed.", ptUser.prop_sDisplayUserName);
-                                Res = (Res == 0) ? 33 : Res;
+                                Res = (Res == 0) ? (int)enHS_RETURN_CODES.PT_USER_DOES_NOT_EXIST : Res;
                             }
                             else
                             {
@@ -252,14 +252,14 @@ namespace BIOSDomain
                         break;
 
                     default:
-                        Res = 2;
+                        Res = (int)enHS_RETURN_CODES.PT_INVALID_COMMAND;
                         m_log.LogErrorMessage(GetType().ToString(), "SetUserInput", "Invalid Command: " + Res.ToString("X"));
                         break;
                 }
             }
             else
             {
-                Res = (int)-2130771712;
+                Res = (int)enHS_RETURN_CODES.PT_INVALID_XML;
                 pbstrError = ValidationError;
                 m_log.LogFormatErrorMessage(GetType().ToString(), "SetUserInput", "XML file is invalid: {0} ", pbstrError);
                 if (prop_bSaveXML)

@@ -157,7 +157,7 @@ namespace BIOSDomain
                             }
                             else
                             {
-                                iStatus = unchecked((int)0x80FF0100);
+                                iStatus = (int)enHS_RETURN_CODES.PT_INVALID_XML;
                                 m_log.LogErrorMessage(this.GetType().ToString(), "GetAllPolicies", "XML failed validation: " + ValidationError);
 
                                 if (prop_bSaveXML)
@@ -172,7 +172,7 @@ namespace BIOSDomain
                 {
                     string sErr = "Exception: occurred" + ex.Message;
                     m_log.LogErrorMessage(this.GetType().ToString(), "GetAllPolicies", sErr);
-                    iStatus = 18;
+                    iStatus = (int)enHS_RETURN_CODES.PT_EXCEPTION;
                     pbstrError = sErr;
                 }
 
@@ -184,7 +184,7 @@ namespace BIOSDomain
 
         private int SetDefaultHPSpareKey()
         {
-            int iStatus = 28;
+            int iStatus = (int)enHS_RETURN_CODES.PT_NULL_OBJECT;
             byte[] byDataIn = { 0x3, 0x00, 0x00, 0x00 };
 
             iStatus = (int)m_wmi.SetHPSpareKeyFeatures(byDataIn);
@@ -202,7 +202,7 @@ namespace BIOSDomain
 
         private int SetDefaultDomainPolicy()
         {
-            int iStatus = 28;
+            int iStatus = (int)enHS_RETURN_CODES.PT_NULL_OBJECT;
             byte[] byDataIn = { 0x1, 0x4 };
             if (m_wmi != null)
             {
@@ -273,7 +273,7 @@ namespace BIOSDomain
             m_log.LogTraceInMessage(this.GetType().ToString(), "CreateXMLUserNode", "Started");
             try
             {
-                XmlNode userNode = m_xDoc.CreateElement(HpProtectTools.PTCommon.Xml.enNodes.User.ToString(), "schemas-hp-com.ProtectTools.PluginTemplate");
+                XmlNode userNode = m_xDoc.CreateElement(HpProtectTools.PTCommon.Xml.enNodes.User.ToString(), m_sNamespace);
                 if (userNode != null)
                 {
                     XmlNode userIDNode = CreateXMLUserIDNode(sSID);
@@ -323,10 +323,10 @@ namespace BIOSDomain
             XmlNode userIDNode = null;
             try
             {
-                userIDNode = m_xDoc.CreateElement(HpProtectTools.PTCommon.Xml.enNodes.UserID.ToString(), "schemas-hp-com.ProtectTools.PluginTemplate");
+                userIDNode = m_xDoc.CreateElement(HpProtectTools.PTCommon.Xml.enNodes.UserID.ToString(), m_sNamespace);
                 if (userIDNode != null)
                 {
-                    XmlNode sIDNode = m_xDoc.CreateElement(HpProtectTools.PTCommon.Xml.enNodes.SID.ToString(), "schemas-hp-com.ProtectTools.PluginTemplate");
+                    XmlNode sIDNode = m_xDoc.CreateElement(HpProtectTools.PTCommon.Xml.enNodes.SID.ToString(), m_sNamespace);
                     if (sIDNode != null)
                     {
                         sIDNode.InnerText = sSID;
@@ -365,7 +365,7 @@ namespace BIOSDomain
             XmlNode mfrNode = null;
             try
             {
-                mfrNode = m_xDoc.CreateElement(HpProtectTools.PTCommon.Xml.enNodes.MultiFactorRule.ToString(), "schemas-hp-com.ProtectTools.PluginTemplate");
+                mfrNode = m_xDoc.CreateElement(HpProtectTools.PTCommon.Xml.enNodes.MultiFactorRule.ToString(), m_sNamespace);
                 if (mfrNode != null)
                 {
                     if (abyUserTokenPolicy[0] == 0)
@@ -409,14 +409,14 @@ namespace BIOSDomain
             XmlNode tokensNode = null;
             try
             {
-                tokensNode = m_xDoc.CreateElement(HpProtectTools.PTCommon.Xml.enNodes.Tokens.ToString(), "schemas-hp-com.ProtectTools.PluginTemplate");
+                tokensNode = m_xDoc.CreateElement(HpProtectTools.PTCommon.Xml.enNodes.Tokens.ToString(), m_sNamespace);
                 if (tokensNode != null)
                 {
                     // Password Token
-                    XmlNode tokenNode = m_xDoc.CreateElement(HpProtectTools.PTCommon.Xml.enNodes.Token.ToString(), "schemas-hp-com.ProtectTools.PluginTemplate");
+                    XmlNode tokenNode = m_xDoc.CreateElement(HpProtectTools.PTCommon.Xml.enNodes.Token.ToString(), m_sNamespace);
                     if (tokenNode != null)
                     {
-                        XmlNode nameNode = m_xDoc.CreateElement(HpProtectTools.PTCommon.Xml.enNodes.Name.ToString(), "schemas-hp-com.ProtectTools.PluginTemplate");
+                        XmlNode nameNode = m_xDoc.CreateElement(HpProtectTools.PTCommon.Xml.enNodes.Name.ToString(), m_sNamespace);
                         if (nameNode != null)
                         {
                             nameNode.InnerText = HpProtectTools.PTCommon.Xml.TokenNameValue.Password;
@@ -426,7 +426,7 @@ namespace BIOSDomain
                         {
                             m_log.LogFormatErrorMessage(this.GetType().ToString(), "CreateXMLTokenPolicyNode", "Error creating <Name> node for Password token");
                         }
-                        XmlNode statusNode = m_xDoc.CreateElement(HpProtectTools.PTCommon.Xml.enNodes.Status.ToString(), "schemas-hp-com.ProtectTools.PluginTemplate");
+                        XmlNode statusNode = m_xDoc.CreateElement(HpProtectTools.PTCommon.Xml.enNodes.Status.ToString(), m_sNamespace);
                         if (statusNode != null)
                         {
                             if ((abyUserTokenPolicy[1] & 0x01) > 0)
@@ -447,8 +447,8 @@ namespace BIOSDomain
                         statusNode = null;
                         tokensNode.AppendChild(tokenNode);
                         // Smart Card Token
-                        tokenNode = m_xDoc.CreateElement(HpProtectTools.PTCommon.Xml.enNodes.Token.ToString(), "schemas-hp-com.ProtectTools.PluginTemplate");
-                        nameNode = m_xDoc.CreateElement(HpProtectTools.PTCommon.Xml.enNodes.Name.ToString(), "schemas-hp-com.ProtectTools.PluginTemplate");
+                        tokenNode = m_xDoc.CreateElement(HpProtectTools.PTCommon.Xml.enNodes.Token.ToString(), m_sNamespace);
+                        nameNode = m_xDoc.CreateElement(HpProtectTools.PTCommon.Xml.enNodes.Name.ToString(), m_sNamespace);
                         if (nameNode != null)
                         {
                             nameNode.InnerText = HpProtectTools.PTCommon.Xml.TokenNameValue.SmartCard;
@@ -458,7 +458,7 @@ namespace BIOSDomain
                         {
                             m_log.LogFormatErrorMessage(this.GetType().ToString(), "CreateXMLTokenPolicyNode", "Error creating <Name> node for SmartCard token");
                         }
-                        statusNode = m_xDoc.CreateElement(HpProtectTools.PTCommon.Xml.enNodes.Status.ToString(), "schemas-hp-com.ProtectTools.PluginTemplate");
+                        statusNode = m_xDoc.CreateElement(HpProtectTools.PTCommon.Xml.enNodes.Status.ToString(), m_sNamespace);
                         if (statusNode != null)
                         {
                             if ((abyUserTokenPolicy[1] & 0x04) > 0)
@@ -479,8 +479,8 @@ namespace BIOSDomain
                         statusNode = null;
                         tokensNode.AppendChild(tokenNode);
                         // Fingerprint Token
-                        tokenNode = m_xDoc.CreateElement(HpProtectTools.PTCommon.Xml.enNodes.Token.ToString(), "schemas-hp-com.ProtectTools.PluginTemplate");
-                        nameNode = m_xDoc.CreateElement(HpProtectTools.PTCommon.Xml.enNodes.Name.ToString(), "schemas-hp-com.ProtectTools.PluginTemplate");
+                        tokenNode = m_xDoc.CreateElement(HpProtectTools.PTCommon.Xml.enNodes.Token.ToString(), m_sNamespace);
+                        nameNode = m_xDoc.CreateElement(HpProtectTools.PTCommon.Xml.enNodes.Name.ToString(), m_sNamespace);
                         if (nameNode != null)
                         {
                             nameNode.InnerText = HpProtectTools.PTCommon.Xml.TokenNameValue.Fingerprint;
@@ -490,7 +490,7 @@ namespace BIOSDomain
                         {
                             m_log.LogFormatErrorMessage(this.GetType().ToString(), "CreateXMLTokenPolicyNode", "Error creating <Name> node for Fingerprint token");
                         }
-                        statusNode = m_xDoc.CreateElement(HpProtectTools.PTCommon.Xml.enNodes.Status.ToString(), "schemas-hp-com.ProtectTools.PluginTemplate");
+                        statusNode = m_xDoc.CreateElement(HpProtectTools.PTCommon.Xml.enNodes.Status.ToString(), m_sNamespace);
                         if (statusNode != null)
                         {
                             if ((abyUserTokenPolicy[1] & 0x02) > 0)

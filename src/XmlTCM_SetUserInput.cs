@@ -149,7 +149,7 @@ namespace BIOSDomain
                             m_log.LogFormatInformationMessage(GetType().ToString(), "SetUserInput",
                                 "Successfully updated user token info for PT User '{0}' in BIOS Domain", data.prop_sDisplayUserName);
                         }
-                        else if (uiRv == 37)
+                        else if (uiRv == (UInt32)PTBiosUserReasonCodes.PT_BIOS_USER_NOT_EXISTS)
                         {
                             string sError = string.Format("PT User '{0}' does not exist in BIOS Domain", data.prop_sDisplayUserName);
                             m_log.LogFormatInformationMessage(GetType().ToString(), "SetUserInput", sError);
