@@ -13,7 +13,7 @@ namespace BIOSDomain
 	[ Guid("8955A428-2507-4b86-A9B9-E6911D8CEDBE")]
 	public class CPTAuthentication_HP : IPTAuthentication_HP
 	{
-		private HpProtectTools.PTLog.CPTLog m_log = HpProtectTools.PTLog.CPTLog.GetLog();
+		private CPTLog m_log = CPTLog.GetLog();
 
 		public CPTAuthentication_HP()
 		{
@@ -100,7 +100,7 @@ namespace BIOSDomain
                                 if (cPTPolicy.BIsSavingXMLEnabled)
                                 {
                                     string sLogPath = String.Empty;
-                                    HpProtectTools.PTLog.CPTLog.SetLoggingLocation(ref sLogPath);
+                                    CPTLog.SetLoggingLocation(ref sLogPath);
 
                                     xmlAUTH.Document.Save(sLogPath + @"\BIOSDomain" + xmlAUTH.Document.DocumentElement.Name + ".xml");
                                 }
@@ -113,7 +113,7 @@ namespace BIOSDomain
                                 if (cPTPolicy.BIsSavingXMLEnabled)
                                 {
                                     string sLogPath = String.Empty;
-                                    HpProtectTools.PTLog.CPTLog.SetLoggingLocation(ref sLogPath);
+                                    CPTLog.SetLoggingLocation(ref sLogPath);
 
                                     xmldocAuthStatus.Save(sLogPath + @"\BIOSDomain" + xmldocAuthStatus.DocumentElement.Name + ".xml");
 								}	

@@ -21,7 +21,7 @@ namespace BIOSDomain
         private const string m_sAuthSubKey = "{8955A428-2507-4b86-A9B9-E6911D8CEDBE}";
         private const string m_sTCMSubKey = "{F33E9E0C-2464-49c9-B4EC-E09E60BAFC00}";
 
-        private HpProtectTools.PTLog.CPTLog m_log = HpProtectTools.PTLog.CPTLog.GetLog();
+        private CPTLog m_log = CPTLog.GetLog();
 
         #endregion
 
@@ -37,7 +37,7 @@ namespace BIOSDomain
         [ComRegisterFunction]
         public static void RegisterWithDPHost(System.Type t)
 		{
-            HpProtectTools.PTLog.CPTLog log = HpProtectTools.PTLog.CPTLog.GetLog();
+            CPTLog log = CPTLog.GetLog();
 			enHS_RETURN_CODES hsRC = enHS_RETURN_CODES.PT_OK;
             log.LogTraceInMessage("BIOSDomain", "RegisterWithDPHost", "Started");
 
@@ -90,7 +90,7 @@ namespace BIOSDomain
             log.LogTraceOutMessage("BIOSDomain", "RegisterWithDPHost", "Completed with " + hsRC.ToString());
 		}
 
-		private static enHS_RETURN_CODES RegisterInterfaceWithDPHost(HpProtectTools.PTLog.CPTLog log, RegistryKey keyBase, string sSubKey, string sDefaultValueData)
+		private static enHS_RETURN_CODES RegisterInterfaceWithDPHost(CPTLog log, RegistryKey keyBase, string sSubKey, string sDefaultValueData)
 		{
 			enHS_RETURN_CODES hsRC = enHS_RETURN_CODES.PT_OK;
 			try
@@ -99,7 +99,7 @@ namespace BIOSDomain
 				keyBIOSDomain = keyBase.CreateSubKey(sSubKey);
 				if (keyBIOSDomain != null)
 				{
-					keyBIOSDomain.SetValue(string.Empty, (object) sDefaultValueData);
+					keyBIOSDomain.SetValue(string.Empty, sDefaultValueData);
 					hsRC = enHS_RETURN_CODES.PT_OK;
 					log.LogFormatInformationMessage( "BIOSDomain", "RegisterInterfaceWithDPHost", "BIOS Domain interface '{0}' registered successfully.", sSubKey );
 				}
@@ -121,7 +121,7 @@ namespace BIOSDomain
         [ComUnregisterFunction]
 		public static void UnRegisterWithDPHost( System.Type t )
 		{
-            HpProtectTools.PTLog.CPTLog log = HpProtectTools.PTLog.CPTLog.GetLog();
+            CPTLog log = CPTLog.GetLog();
 			enHS_RETURN_CODES hsRC = enHS_RETURN_CODES.PT_OK;
             log.LogTraceInMessage("BIOSDomain", "UnRegisterWithDPHost", "Started");
 

@@ -24,7 +24,7 @@ namespace BIOSDomain
 	{
         private CPTLog m_log;
         private HpProtectTools.PTPolicy.CPTPolicy m_cPTPolicy;
-        private PTHostServices.PTCommon.NET.BIOS.CBiosWmi m_wmi;
+        private CBiosWmi m_wmi;
 
         private string m_sLogPath = string.Empty;
         private Encoding m_encU16LE = Encoding.Unicode;
@@ -52,7 +52,7 @@ namespace BIOSDomain
 
                 m_log.LogTraceInMessage(this.GetType().ToString(), "DoInit", "Started");
 
-                HpProtectTools.PTLog.CPTLog.SetLoggingLocation(ref m_sLogPath);
+                CPTLog.SetLoggingLocation(ref m_sLogPath);
 
                 m_cPTPolicy = HpProtectTools.PTPolicy.CPTPolicy.GetPolicy(HpProtectTools.PTPolicy.CPTPolicy.enPolicyType.MachinePolicy);
                 if (m_cPTPolicy == null)
@@ -97,7 +97,7 @@ namespace BIOSDomain
 			if (m_wmi != null)
 			{
 				result = (int)m_wmi.SecGetAuthStatus(out abyDataOut);
-				if (result == (uint)ErrInfo.enErrorInfo.EI_SUCCESS)
+				if (result == (int)ErrInfo.enErrorInfo.EI_SUCCESS)
 				{
                     try
 					{
@@ -199,7 +199,7 @@ namespace BIOSDomain
 										m_log.LogFormatInformationMessage(this.GetType().ToString(), "GetAuthStatus", "Authenticating JavaCard, abyDataOut[{0}]:{1}", nTokenStatus, abyDataOut[nTokenStatus]);
 										if ((abyDataOut[nTokenStatus] & 0x01) > 0) //Credentials authenticated 0x01 bit
 										{
-											XmlNode nodeJCToken = GetTokenNodeAuthStatus(TokenNameValue.SmartCard.ToString(), NSMgr);
+											XmlNode nodeJCToken = GetTokenNodeAuthStatus(TokenNameValue.SmartCard, NSMgr);
 											if (nodeJCToken != null)
 												nodeJCToken.InnerText = enTokenAuthStatusValue.Yes.ToString();
 										}//if( (abyDataOut[nTokenStatus] & 0x01) > 0 )

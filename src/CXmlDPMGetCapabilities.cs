@@ -225,7 +225,7 @@ namespace BIOSDomain
         public int GetHPSpareKeyFeatures()
         {
             byte[] abySpareKey = null;
-            int iResult = unchecked((int)m_wmi.GetHPSpareKeyFeatures(out abySpareKey));
+            int iResult = (int)m_wmi.GetHPSpareKeyFeatures(out abySpareKey);
             if (iResult == 0)
             {
                 int iVersionMajor = 0, iVersionMinor = 0;
@@ -266,7 +266,7 @@ namespace BIOSDomain
         {
             int hResult = (int)enHS_RETURN_CODES.PT_NULL_OBJECT;
             byte[] byReq = new byte[4] { 0x03, 0x00, 0x00, 0x00 };
-            hResult = unchecked((int)m_wmi.SetHPSpareKeyFeatures(byReq));
+            hResult = (int)m_wmi.SetHPSpareKeyFeatures(byReq);
             if (0 != hResult)
             {
                 m_log.LogFormatErrorMessage(this.GetType().ToString(), "SetDefaultHPSpareKey", "Unable to set the HP SPareKey defaults: Ret Code : 0x{0}", hResult);
@@ -355,10 +355,10 @@ namespace BIOSDomain
 
             try
             {
-                XmlNode xnToken = m_xDoc.CreateElement((enNodes.Token).ToString(), m_sNamespace);
+                XmlNode xnToken = m_xDoc.CreateElement(enNodes.Token.ToString(), m_sNamespace);
                 if (null != xnToken)
                 {
-                    XmlNode xnName = m_xDoc.CreateElement((enNodes.Name).ToString(), m_sNamespace);
+                    XmlNode xnName = m_xDoc.CreateElement(enNodes.Name.ToString(), m_sNamespace);
                     if (null != xnName)
                     {
                         xnName.InnerText = sToken;
@@ -367,7 +367,7 @@ namespace BIOSDomain
                         //If SpareKey, add the version information from BIOS
                         if (sToken.ToLowerInvariant() == TokenNameValue.SpareKey.ToLowerInvariant())
                         {
-                            XmlNode xnVersion = m_xDoc.CreateElement((enNodes.Version).ToString(), m_sNamespace);
+                            XmlNode xnVersion = m_xDoc.CreateElement(enNodes.Version.ToString(), m_sNamespace);
                             if (null != xnVersion)
                             {
                                 xnVersion.InnerText = this.prop_sHPSpareKeyVersion;
@@ -421,7 +421,7 @@ namespace BIOSDomain
 
             try
             {
-                xnPublicKeySize = m_xDoc.SelectSingleNode("//" + pt((enNodes.SystemCapabilities).ToString()) + "/" + pt((enNodes.PublicKeySize).ToString()), NSMgr);
+                xnPublicKeySize = m_xDoc.SelectSingleNode("//" + pt(enNodes.SystemCapabilities.ToString()) + "/" + pt(enNodes.PublicKeySize.ToString()), NSMgr);
             }
             catch (Exception e)
             {
@@ -434,10 +434,10 @@ namespace BIOSDomain
                 try
                 {
                     //Try to insert PublicKeySize
-                    XmlNode xnSystemCapabilities = m_xDoc.SelectSingleNode("//" + pt((enNodes.SystemCapabilities).ToString()), NSMgr);
+                    XmlNode xnSystemCapabilities = m_xDoc.SelectSingleNode("//" + pt(enNodes.SystemCapabilities.ToString()), NSMgr);
                     if (xnSystemCapabilities == null)
                         throw new ChpqException("SystemCapabilities node not found");
-                    xnPublicKeySize = m_xDoc.CreateElement((enNodes.PublicKeySize).ToString(), NSMgr.DefaultNamespace);
+                    xnPublicKeySize = m_xDoc.CreateElement(enNodes.PublicKeySize.ToString(), NSMgr.DefaultNamespace);
                     if (xnPublicKeySize == null)
                         throw new ChpqException("Unable to create new PublicKeySize node");
                     xnSystemCapabilities.AppendChild(xnPublicKeySize);
@@ -490,8 +490,8 @@ namespace BIOSDomain
 
             try
             {
-                xnTokens = m_xDoc.SelectSingleNode(@"//" + pt((enNodes.SystemCapabilities).ToString()) + @"/" + pt((enNodes.TokenSupport).ToString()) + @"/" 
-                    + pt((enNodes.Tokens).ToString()), NSMgr);
+                xnTokens = m_xDoc.SelectSingleNode(@"//" + pt(enNodes.SystemCapabilities.ToString()) + @"/" + pt(enNodes.TokenSupport.ToString()) + @"/" 
+                    + pt(enNodes.Tokens.ToString()), NSMgr);
             }
             catch (Exception e)
             {

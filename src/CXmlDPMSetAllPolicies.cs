@@ -289,7 +289,7 @@ namespace BIOSDomain
                             {
                                 this.DearAby(abyNewPolicy, "XmlDPM_SetAllPolicies_abySystemPolicy.txt");
                             }
-                            hResult = unchecked((uint)m_wmi.SetSystemPolicy(abyNewPolicy));
+                            hResult = m_wmi.SetSystemPolicy(abyNewPolicy);
                         }
                     }
 

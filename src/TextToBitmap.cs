@@ -227,7 +227,7 @@ namespace BIOSDomain
             // Creating the BITMAPINFO Structure
 
 
-            PTCommon.BITMAPINFO bmi = new PTCommon.BITMAPINFO(); ;
+            PTCommon.BITMAPINFO bmi = new PTCommon.BITMAPINFO();
             bmi.biSize = 40;
             bmi.biWidth = iWidth;
             bmi.biHeight = iHeight;
@@ -259,10 +259,10 @@ namespace BIOSDomain
 
             IntPtr dcScreen = PTCommon.ChpqPlatformSDKFun.GetDC(IntPtr.Zero);
             IntPtr dcMemory = PTCommon.ChpqPlatformSDKFun.CreateCompatibleDC(dcScreen);
-            PTCommon.ChpqPlatformSDKFun.SelectObject(dcMemory, (IntPtr)higBmSource);
+            PTCommon.ChpqPlatformSDKFun.SelectObject(dcMemory, higBmSource);
 
             IntPtr dcMemory2 = PTCommon.ChpqPlatformSDKFun.CreateCompatibleDC(dcScreen);
-            PTCommon.ChpqPlatformSDKFun.SelectObject(dcMemory2, (IntPtr)hBitmapPrime);
+            PTCommon.ChpqPlatformSDKFun.SelectObject(dcMemory2, hBitmapPrime);
 
 
             PTCommon.ChpqPlatformSDKFun.BitBlt(dcMemory2, 0, 0, iWidth, iHeight, dcMemory, 0, 0, SRCCOPY);
@@ -272,7 +272,7 @@ namespace BIOSDomain
             PTCommon.ChpqPlatformSDKFun.DeleteDC(dcMemory);
             PTCommon.ChpqPlatformSDKFun.DeleteDC(dcMemory2);
             PTCommon.ChpqPlatformSDKFun.ReleaseDC(IntPtr.Zero, dcScreen);
-            PTCommon.ChpqPlatformSDKFun.DeleteObject((IntPtr)higBmSource);
+            PTCommon.ChpqPlatformSDKFun.DeleteObject(higBmSource);
             PTCommon.ChpqPlatformSDKFun.DeleteObject(hBitmapPrime);
 
 

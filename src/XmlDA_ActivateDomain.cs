@@ -14,9 +14,9 @@ namespace BIOSDomain
 {
     public class CXmlDA_ActivateDomain : CDA_ActivateDomain
     {
-        protected const byte BIOS_DOM_ACTIVATED_BIT = (byte)0x01;
-        protected const byte OS_DOM_ACTIVATED_BIT = (byte)0x04;
-        protected const byte FVE_DOM_ACTIVATED_BIT = (byte)0x02;
+        protected const byte BIOS_DOM_ACTIVATED_BIT = 0x01;
+        protected const byte OS_DOM_ACTIVATED_BIT = 0x04;
+        protected const byte FVE_DOM_ACTIVATED_BIT = 0x02;
         // Properties
         private string m_sDomainName;
         public string prop_sDomainName
@@ -87,7 +87,7 @@ namespace BIOSDomain
                     uint dwVersionResult = m_wmi.GetBIOSSecurityVersion(out arbyVersion);
                     if (dwVersionResult == CBiosWmi.ERROR_SUCCESS)
                     {
-                        m_log.LogFormatInformationMessage(GetType().ToString(), "DoLocalInit", "GetBIOSSecurityVersion returns {0}.{1}", (short)arbyVersion[0],(short)arbyVersion[2]);
+                        m_log.LogFormatInformationMessage(GetType().ToString(), "DoLocalInit", "GetBIOSSecurityVersion returns {0}.{1}", arbyVersion[0], arbyVersion[2]);
                     }
                 }
                 else
@@ -531,7 +531,7 @@ namespace BIOSDomain
                             }
                         
                             //Need to delete
-                            string sPtUserNameString = new string(CPTConvert.SecureStringToUnicodeCharArray(((CPTUser)ptUser.Value).Name));
+                            string sPtUserNameString = new string(CPTConvert.SecureStringToUnicodeCharArray(ptUser.Value.Name));
                             byte byAction = enManageUserActionsToByte(enManageUserActions.Delete);
 
 							dwResult = SetPTUserUUK(byAction, null, ptUser.Value.Sid,

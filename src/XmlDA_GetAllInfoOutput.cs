@@ -216,7 +216,7 @@ namespace BIOSDomain
                     //Fill in PT Users if we are elevated
                     foreach (var ptBiosUser in prop_colBiosUsers)
                     {
-                        sPtUserNameString = new string(CPTConvert.SecureStringToUnicodeCharArray(((CPTUser)ptBiosUser.Value).FullName));
+                        sPtUserNameString = new string(CPTConvert.SecureStringToUnicodeCharArray(ptBiosUser.Value.FullName));
                         m_log.LogInformationMessage(GetType().ToString(), "GetAllInfo", "BEFORE calling AddUserToUserPolicy()...");
                         AddUserToUserPolicy(ptBiosUser.Value.NTDomain, ptBiosUser.Value.Username, ptBiosUser.Value.Sid, sPtUserNameString);
                         m_log.LogInformationMessage(GetType().ToString(), "GetAllInfo", "AFTER calling AddUserToUserPolicy().");

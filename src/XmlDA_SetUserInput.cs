@@ -8,7 +8,7 @@ namespace BIOSDomain
 {
     #region XML SetUserInput ========================================================
    
-    public class CXmlDA_SetUserInput : HpProtectTools.PTCommon.Xml.CDA_SetUserInput
+    public class CXmlDA_SetUserInput : CDA_SetUserInput
     {
         #region Private members =========================================================
 
@@ -39,7 +39,7 @@ namespace BIOSDomain
             DoLocalInit();
         }
 
-        public CXmlDA_SetUserInput(System.Xml.XmlDocument xmlUser)
+        public CXmlDA_SetUserInput(XmlDocument xmlUser)
             : base(xmlUser)
         {
             // constructor
@@ -92,7 +92,7 @@ namespace BIOSDomain
                 {
                     byte[] IndicationofBiosSecurityVer;
                     uint RetCode = m_wmi.GetBIOSSecurityVersion(out IndicationofBiosSecurityVer);
-                    if (RetCode == (byte)0)
+                    if (RetCode == 0)
                     {
                         m_log.LogFormatInformationMessage(GetType().ToString(), "DoInit", "GetBIOSSecurityVersion returns {0}.{1}", (IndicationofBiosSecurityVer[0]), (IndicationofBiosSecurityVer[2]));
                    }

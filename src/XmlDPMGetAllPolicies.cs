@@ -14,7 +14,7 @@ using BIOSDomain.Properties;
 
 namespace BIOSDomain
 {
-    public class CXmlDPMGetAllPolicies : HpProtectTools.PTCommon.Xml.CDPM_GetAllPoliciesOutput
+    public class CXmlDPMGetAllPolicies : CDPM_GetAllPoliciesOutput
     {
 
         private const string m_sFile = "c:\\PTANtemp\\BIOS_DPM_Storage.xml";
@@ -22,9 +22,9 @@ namespace BIOSDomain
         private bool m_bSpareKeyOverride = false;
         private bool m_bSpareKeyEnabled = false;
 
-        private HpProtectTools.PTLog.CPTLog m_log;
-        private HpProtectTools.PTPolicy.CPTPolicy m_cPTPolicy = null;
-        private PTHostServices.PTCommon.NET.BIOS.CBiosWmi m_wmi;
+        private CPTLog m_log;
+        private CPTPolicy m_cPTPolicy = null;
+        private CBiosWmi m_wmi;
 
         public string prop_sStorageFile
         {
@@ -72,7 +72,7 @@ namespace BIOSDomain
                     throw new ChpqException("Can't instantiate Policy");
                 }
 
-                m_wmi = new PTHostServices.PTCommon.NET.BIOS.CBiosWmi(false);
+                m_wmi = new CBiosWmi(false);
                 if (m_wmi != null)
                 {
                     m_log.LogFormatInformationMessage(this.GetType().ToString(), "DoInit", "instantiate WMI successful");
@@ -223,14 +223,14 @@ namespace BIOSDomain
             {
                 //iterate through the available users
                 byte[] byDataOut = null;
-                Dictionary<string, PTHostServices.PTCommon.NET.BIOS.CPTBiosUser> dictUsers;
+                Dictionary<string, CPTBiosUser> dictUsers;
                 
                 if (m_wmi.GetPTUsersList(out dictUsers))
                 {
                     m_log.LogInformationMessage(this.GetType().ToString(), "GetUserTokenPolicy", "PT Users Count: " + dictUsers.Count);
                     if (dictUsers.Count > 0)
                     {
-                        foreach (KeyValuePair<string, PTHostServices.PTCommon.NET.BIOS.CPTBiosUser> userEntry in dictUsers)
+                        foreach (KeyValuePair<string, CPTBiosUser> userEntry in dictUsers)
                         {
                             byDataOut = null;
                             status = (int)m_wmi.GetPerUserTokenPolicy(userEntry.Value.Sid, out byDataOut);
@@ -273,7 +273,7 @@ namespace BIOSDomain
             m_log.LogTraceInMessage(this.GetType().ToString(), "CreateXMLUserNode", "Started");
             try
             {
-                XmlNode userNode = m_xDoc.CreateElement(HpProtectTools.PTCommon.Xml.enNodes.User.ToString(), m_sNamespace);
+                XmlNode userNode = m_xDoc.CreateElement(enNodes.User.ToString(), m_sNamespace);
                 if (userNode != null)
                 {
                     XmlNode userIDNode = CreateXMLUserIDNode(sSID);
@@ -292,7 +292,7 @@ namespace BIOSDomain
                         userNode.AppendChild(tokenPolicyNode);
                     }
                     
-                    XmlNode userSettingsNode = m_xDoc.SelectSingleNode("//" + pt(HpProtectTools.PTCommon.Xml.enNodes.TokenPolicyCollection.ToString()) + "/" + pt(HpProtectTools.PTCommon.Xml.enNodes.UserSettings.ToString()), NSMgr);
+                    XmlNode userSettingsNode = m_xDoc.SelectSingleNode("//" + pt(enNodes.TokenPolicyCollection.ToString()) + "/" + pt(enNodes.UserSettings.ToString()), NSMgr);
                     if (userSettingsNode != null)
                     {
                         userSettingsNode.AppendChild(userNode);
@@ -323,10 +323,10 @@ namespace BIOSDomain
             XmlNode userIDNode = null;
             try
             {
-                userIDNode = m_xDoc.CreateElement(HpProtectTools.PTCommon.Xml.enNodes.UserID.ToString(), m_sNamespace);
+                userIDNode = m_xDoc.CreateElement(enNodes.UserID.ToString(), m_sNamespace);
                 if (userIDNode != null)
                 {
-                    XmlNode sIDNode = m_xDoc.CreateElement(HpProtectTools.PTCommon.Xml.enNodes.SID.ToString(), m_sNamespace);
+                    XmlNode sIDNode = m_xDoc.CreateElement(enNodes.SID.ToString(), m_sNamespace);
                     if (sIDNode != null)
                     {
                         sIDNode.InnerText = sSID;
@@ -365,16 +365,16 @@ namespace BIOSDomain
             XmlNode mfrNode = null;
             try
             {
-                mfrNode = m_xDoc.CreateElement(HpProtectTools.PTCommon.Xml.enNodes.MultiFactorRule.ToString(), m_sNamespace);
+                mfrNode = m_xDoc.CreateElement(enNodes.MultiFactorRule.ToString(), m_sNamespace);
                 if (mfrNode != null)
                 {
                     if (abyUserTokenPolicy[0] == 0)
                     {
-                        mfrNode.InnerText = HpProtectTools.PTCommon.Xml.enMultiFactorRuleValue.Any.ToString();
+                        mfrNode.InnerText = enMultiFactorRuleValue.Any.ToString();
                     }
                     else if (abyUserTokenPolicy[0] == 1)
                     {
-                        mfrNode.InnerText = HpProtectTools.PTCommon.Xml.enMultiFactorRuleValue.Two.ToString();
+                        mfrNode.InnerText = enMultiFactorRuleValue.Two.ToString();
                     }
                     else
                     {
@@ -409,33 +409,33 @@ namespace BIOSDomain
             XmlNode tokensNode = null;
             try
             {
-                tokensNode = m_xDoc.CreateElement(HpProtectTools.PTCommon.Xml.enNodes.Tokens.ToString(), m_sNamespace);
+                tokensNode = m_xDoc.CreateElement(enNodes.Tokens.ToString(), m_sNamespace);
                 if (tokensNode != null)
                 {
                     // Password Token
-                    XmlNode tokenNode = m_xDoc.CreateElement(HpProtectTools.PTCommon.Xml.enNodes.Token.ToString(), m_sNamespace);
+                    XmlNode tokenNode = m_xDoc.CreateElement(enNodes.Token.ToString(), m_sNamespace);
                     if (tokenNode != null)
                     {
-                        XmlNode nameNode = m_xDoc.CreateElement(HpProtectTools.PTCommon.Xml.enNodes.Name.ToString(), m_sNamespace);
+                        XmlNode nameNode = m_xDoc.CreateElement(enNodes.Name.ToString(), m_sNamespace);
                         if (nameNode != null)
                         {
-                            nameNode.InnerText = HpProtectTools.PTCommon.Xml.TokenNameValue.Password;
+                            nameNode.InnerText = TokenNameValue.Password;
                             tokenNode.AppendChild(nameNode);
                         }
                         else
                         {
                             m_log.LogFormatErrorMessage(this.GetType().ToString(), "CreateXMLTokenPolicyNode", "Error creating <Name> node for Password token");
                         }
-                        XmlNode statusNode = m_xDoc.CreateElement(HpProtectTools.PTCommon.Xml.enNodes.Status.ToString(), m_sNamespace);
+                        XmlNode statusNode = m_xDoc.CreateElement(enNodes.Status.ToString(), m_sNamespace);
                         if (statusNode != null)
                         {
                             if ((abyUserTokenPolicy[1] & 0x01) > 0)
                             {
-                                statusNode.InnerText = HpProtectTools.PTCommon.Xml.enStatusValue.Enabled.ToString();
+                                statusNode.InnerText = enStatusValue.Enabled.ToString();
                             }
                             else
                             {
-                                statusNode.InnerText = HpProtectTools.PTCommon.Xml.enStatusValue.Disabled.ToString();
+                                statusNode.InnerText = enStatusValue.Disabled.ToString();
                             }
                             tokenNode.AppendChild(statusNode);
                         }
@@ -447,27 +447,27 @@ namespace BIOSDomain
                         statusNode = null;
                         tokensNode.AppendChild(tokenNode);
                         // Smart Card Token
-                        tokenNode = m_xDoc.CreateElement(HpProtectTools.PTCommon.Xml.enNodes.Token.ToString(), m_sNamespace);
-                        nameNode = m_xDoc.CreateElement(HpProtectTools.PTCommon.Xml.enNodes.Name.ToString(), m_sNamespace);
+                        tokenNode = m_xDoc.CreateElement(enNodes.Token.ToString(), m_sNamespace);
+                        nameNode = m_xDoc.CreateElement(enNodes.Name.ToString(), m_sNamespace);
                         if (nameNode != null)
                         {
-                            nameNode.InnerText = HpProtectTools.PTCommon.Xml.TokenNameValue.SmartCard;
+                            nameNode.InnerText = TokenNameValue.SmartCard;
                             tokenNode.AppendChild(nameNode);
                         }
                         else
                         {
                             m_log.LogFormatErrorMessage(this.GetType().ToString(), "CreateXMLTokenPolicyNode", "Error creating <Name> node for SmartCard token");
                         }
-                        statusNode = m_xDoc.CreateElement(HpProtectTools.PTCommon.Xml.enNodes.Status.ToString(), m_sNamespace);
+                        statusNode = m_xDoc.CreateElement(enNodes.Status.ToString(), m_sNamespace);
                         if (statusNode != null)
                         {
                             if ((abyUserTokenPolicy[1] & 0x04) > 0)
                             {
-                                statusNode.InnerText = HpProtectTools.PTCommon.Xml.enStatusValue.Enabled.ToString();
+                                statusNode.InnerText = enStatusValue.Enabled.ToString();
                             }
                             else
                             {
-                                statusNode.InnerText = HpProtectTools.PTCommon.Xml.enStatusValue.Disabled.ToString();
+                                statusNode.InnerText = enStatusValue.Disabled.ToString();
                             }
                             tokenNode.AppendChild(statusNode);
                         }
@@ -479,27 +479,27 @@ namespace BIOSDomain
                         statusNode = null;
                         tokensNode.AppendChild(tokenNode);
                         // Fingerprint Token
-                        tokenNode = m_xDoc.CreateElement(HpProtectTools.PTCommon.Xml.enNodes.Token.ToString(), m_sNamespace);
-                        nameNode = m_xDoc.CreateElement(HpProtectTools.PTCommon.Xml.enNodes.Name.ToString(), m_sNamespace);
+                        tokenNode = m_xDoc.CreateElement(enNodes.Token.ToString(), m_sNamespace);
+                        nameNode = m_xDoc.CreateElement(enNodes.Name.ToString(), m_sNamespace);
                         if (nameNode != null)
                         {
-                            nameNode.InnerText = HpProtectTools.PTCommon.Xml.TokenNameValue.Fingerprint;
+                            nameNode.InnerText = TokenNameValue.Fingerprint;
                             tokenNode.AppendChild(nameNode);
                         }
                         else
                         {
                             m_log.LogFormatErrorMessage(this.GetType().ToString(), "CreateXMLTokenPolicyNode", "Error creating <Name> node for Fingerprint token");
                         }
-                        statusNode = m_xDoc.CreateElement(HpProtectTools.PTCommon.Xml.enNodes.Status.ToString(), m_sNamespace);
+                        statusNode = m_xDoc.CreateElement(enNodes.Status.ToString(), m_sNamespace);
                         if (statusNode != null)
                         {
                             if ((abyUserTokenPolicy[1] & 0x02) > 0)
                             {
-                                statusNode.InnerText = HpProtectTools.PTCommon.Xml.enStatusValue.Enabled.ToString();
+                                statusNode.InnerText = enStatusValue.Enabled.ToString();
                             }
                             else
                             {
-                                statusNode.InnerText = HpProtectTools.PTCommon.Xml.enStatusValue.Disabled.ToString();
+                                statusNode.InnerText = enStatusValue.Disabled.ToString();
                             }
                             tokenNode.AppendChild(statusNode);
                         }
@@ -550,11 +550,11 @@ namespace BIOSDomain
                 {
                     if (prop_bHPSpareKeyStatePolicy == true)
                     {
-                        domainKeyOverrideNode.InnerText = HpProtectTools.PTCommon.Xml.enSarmOverrideValue.Enabled.ToString();
+                        domainKeyOverrideNode.InnerText = enSarmOverrideValue.Enabled.ToString();
                     }
                     else
                     {
-                        domainKeyOverrideNode.InnerText = HpProtectTools.PTCommon.Xml.enSarmOverrideValue.Disabled.ToString();
+                        domainKeyOverrideNode.InnerText = enSarmOverrideValue.Disabled.ToString();
                     }
                 }
                 XmlNode assertedNode = m_xDoc.SelectSingleNode(DpmBiosHpSpareKeyOverrideXpath, NSMgr);
@@ -562,11 +562,11 @@ namespace BIOSDomain
                 {
                     if (prop_bHPSpareKeyOverridePolicy == true)
                     {
-                        assertedNode.InnerText = HpProtectTools.PTCommon.Xml.enSarmOverrideValue.Enabled.ToString();
+                        assertedNode.InnerText = enSarmOverrideValue.Enabled.ToString();
                     }
                     else
                     {
-                        assertedNode.InnerText = HpProtectTools.PTCommon.Xml.enSarmOverrideValue.Disabled.ToString();
+                        assertedNode.InnerText = enSarmOverrideValue.Disabled.ToString();
                     }
                 }
             }
@@ -653,7 +653,7 @@ namespace BIOSDomain
             XmlNode ssoStatusNode = null;
             try
             {
-                ssoStatusNode = m_xDoc.SelectSingleNode("//" + pt(HpProtectTools.PTCommon.Xml.enNodes.TokenPolicyCollection.ToString()) + "/" + pt(HpProtectTools.PTCommon.Xml.enNodes.SSO.ToString()) + "/" + pt(HpProtectTools.PTCommon.Xml.enNodes.Status.ToString()), NSMgr);
+                ssoStatusNode = m_xDoc.SelectSingleNode("//" + pt(enNodes.TokenPolicyCollection.ToString()) + "/" + pt(enNodes.SSO.ToString()) + "/" + pt(enNodes.Status.ToString()), NSMgr);
             }
             catch (Exception ex)
             {
@@ -665,7 +665,7 @@ namespace BIOSDomain
         private XmlNode SelectTokenPolicyType(string sPolicyType)
         {
             XmlNode tokenPolicyNode = null;
-            tokenPolicyNode = m_xDoc.SelectSingleNode("//" + pt(HpProtectTools.PTCommon.Xml.enNodes.TokenPolicy.ToString()) + "[" + pt(HpProtectTools.PTCommon.Xml.enNodes.PolicyType.ToString()) + "=\"" + sPolicyType + "\"]", NSMgr);
+            tokenPolicyNode = m_xDoc.SelectSingleNode("//" + pt(enNodes.TokenPolicy.ToString()) + "[" + pt(enNodes.PolicyType.ToString()) + "=\"" + sPolicyType + "\"]", NSMgr);
             return tokenPolicyNode;
         }
 
@@ -673,10 +673,10 @@ namespace BIOSDomain
         {
             XmlNode domainStatusNode = null;
             XmlNode domainNode = null;
-            domainNode = m_xDoc.SelectSingleNode("//" + pt(HpProtectTools.PTCommon.Xml.enNodes.DomainPolicy.ToString()) + "[" + pt(HpProtectTools.PTCommon.Xml.enNodes.Name.ToString()) + "=\"" + sDomainName + "\"]", NSMgr);
+            domainNode = m_xDoc.SelectSingleNode("//" + pt(enNodes.DomainPolicy.ToString()) + "[" + pt(enNodes.Name.ToString()) + "=\"" + sDomainName + "\"]", NSMgr);
             if (domainNode != null)
             {
-                domainStatusNode = domainNode.SelectSingleNode(pt(HpProtectTools.PTCommon.Xml.enNodes.Status.ToString()), NSMgr);
+                domainStatusNode = domainNode.SelectSingleNode(pt(enNodes.Status.ToString()), NSMgr);
             }
             return domainStatusNode;
         }

@@ -68,7 +68,7 @@ namespace BIOSDomain
                     {
                         m_log.LogFormatInformationMessage(GetType().ToString(), "DoInit",
                             "GetBIOSSecurityVersion returns {0}.{1}",
-                            (short)pbyBIOSSecurityVersion[0], (short)pbyBIOSSecurityVersion[2]);
+                            pbyBIOSSecurityVersion[0], pbyBIOSSecurityVersion[2]);
                     }
                 }
                 else
@@ -83,7 +83,7 @@ namespace BIOSDomain
                 throw new ChpqException("Unable to communicate with System BIOS");
             }
 
-            m_log.LogFormatTraceOutMessage(GetType().ToString(), "DoInit", "Completed", new object[0]);
+            m_log.LogFormatTraceOutMessage(GetType().ToString(), "DoInit", "Completed");
         }
 
         #endregion
@@ -121,7 +121,7 @@ namespace BIOSDomain
                 throw new ChpqException(ex.Message);
             }
 
-            m_log.LogFormatTraceOutMessage(GetType().ToString(), "ExtractDomainData", "Completed", new object[0]);
+            m_log.LogFormatTraceOutMessage(GetType().ToString(), "ExtractDomainData", "Completed");
         }
 
         public int SetUserInput(ref string pbstrError)
@@ -143,7 +143,7 @@ namespace BIOSDomain
                     foreach (PTUserData data in m_lstPTUserData)
                     {
                         data.m_abyPerUserTokenPolicy = null;
-                        uiRv = (UInt32)SetPTUser(enManageUserActions.UpdateToken, data);
+                        uiRv = SetPTUser(enManageUserActions.UpdateToken, data);
                         if (uiRv == (UInt32)enHS_RETURN_CODES.PT_OK)
                         {
                             m_log.LogFormatInformationMessage(GetType().ToString(), "SetUserInput",
