@@ -205,8 +205,8 @@ namespace BIOSDomain
 			{
 				// Let's get the capabilities in the background
 				Interlocked.Exchange(ref s_iCapsGot, GOT_CAPS_ALREADY);
-				TimeSpan Arg2 = DateTime.Now - s_timeSinceStart;
-				if ((iMsToWait = MAX_WAIT_DURATION_AT_BOOT - (int) Arg2.TotalMilliseconds) < 0) 
+				TimeSpan tsSinceStart = DateTime.Now - s_timeSinceStart;
+				if ((iMsToWait = MAX_WAIT_DURATION_AT_BOOT - (int) tsSinceStart.TotalMilliseconds) < 0) 
 				{
 					iMsToWait = 0;
 				}

@@ -70,9 +70,9 @@ namespace BIOSDomain
             try
             {
                 bool bCalledByHP = false;
-                object o = new object();
-                m_cPTPolicy.Get(CPTPolicy.enWellKnownPolicies.AllowOnlyHPSignedExes.ToString(), out o);//which works out a registry key
-                if (o.ToString() == "AlwaysAllow") bCalledByHP = true;
+                object oAllowOnlyHPSignedExes = new object();
+                m_cPTPolicy.Get(CPTPolicy.enWellKnownPolicies.AllowOnlyHPSignedExes.ToString(), out oAllowOnlyHPSignedExes);//which works out a registry key
+                if (oAllowOnlyHPSignedExes.ToString() == "AlwaysAllow") bCalledByHP = true;
                 else bCalledByHP = CCaslValidate.ValidateCallingProcess();
 
                 if (bCalledByHP)
@@ -130,9 +130,9 @@ namespace BIOSDomain
 
 
                 bool bCalledByHP = false;
-                object o = new object();
-                m_cPTPolicy.Get(CPTPolicy.enWellKnownPolicies.AllowOnlyHPSignedExes.ToString(), out o);//which works out a registry key
-                if (o.ToString() == "AlwaysAllow") bCalledByHP = true;
+                object oAllowOnlyHPSignedExes = new object();
+                m_cPTPolicy.Get(CPTPolicy.enWellKnownPolicies.AllowOnlyHPSignedExes.ToString(), out oAllowOnlyHPSignedExes);//which works out a registry key
+                if (oAllowOnlyHPSignedExes.ToString() == "AlwaysAllow") bCalledByHP = true;
                 else bCalledByHP = CCaslValidate.ValidateCallingProcess();
 
                 if (bCalledByHP)
@@ -145,20 +145,20 @@ namespace BIOSDomain
                     {
                         // Set user credentials in token object during enrollment or createuser
                         case enPTANCommand_HP.eTCM_SET_USER_TOKEN_CREDENTIALS:
-                            CXmlTCM_SetUserInput CXmlTCM_SetUserInput = new CXmlTCM_SetUserInput(xmlDocInput);
-                            if (CXmlTCM_SetUserInput != null)
+                            CXmlTCM_SetUserInput xmlTCMSetUserInput = new CXmlTCM_SetUserInput(xmlDocInput);
+                            if (xmlTCMSetUserInput != null)
                             {
                                 try
                                 {
-                                    if (CXmlTCM_SetUserInput.Validate())
+                                    if (xmlTCMSetUserInput.Validate())
                                     {
                                         m_log.LogFormatInformationMessage(this.GetType().ToString(), "Set", "ovarInput XML file is valid");
-                                        plResult = CXmlTCM_SetUserInput.SetUserInput(ref pbstrError);
+                                        plResult = xmlTCMSetUserInput.SetUserInput(ref pbstrError);
                                     }
                                     else
                                     {
                                         plResult = (int)ErrInfo.enErrorInfo.EI_HP_INPUT_ERROR;
-                                        pbstrError = CXmlTCM_SetUserInput.ValidationError;
+                                        pbstrError = xmlTCMSetUserInput.ValidationError;
                                         m_log.LogFormatErrorMessage(this.GetType().ToString(), "Set", "ovarInput XML file is invalid: {0} ", pbstrError);
                                     }
                                 }//Try

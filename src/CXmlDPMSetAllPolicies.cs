@@ -147,11 +147,11 @@ namespace BIOSDomain
 
                 // Extract DomainNames from input document DomainPolicy
                 XmlNodeList nlDomainNames = m_xDoc.SelectNodes(DomainNameDPXpath, NSMgr);
-                foreach (XmlNode XnDomain in nlDomainNames)
+                foreach (XmlNode xnDomain in nlDomainNames)
                 {
-                    m_log.LogFormatInformationMessage(this.GetType().ToString(), "ExtractDomainData", "Domain {0} processed.", XnDomain.InnerText);
+                    m_log.LogFormatInformationMessage(this.GetType().ToString(), "ExtractDomainData", "Domain {0} processed.", xnDomain.InnerText);
 
-                    m_lstDomainNames.Add(XnDomain.InnerText.ToLowerInvariant());
+                    m_lstDomainNames.Add(xnDomain.InnerText.ToLowerInvariant());
                 }
                 m_log.LogInformationMessage(this.GetType().ToString(), "ExtractDomainData", "Domains processed.");
                 

@@ -221,7 +221,7 @@ namespace BIOSDomain
 
             int iHeight = b.Height;
 
-            IntPtr higBmSource = b.GetHbitmap();
+            IntPtr hBitmapSource = b.GetHbitmap();
 
 
             // Creating the BITMAPINFO Structure
@@ -259,7 +259,7 @@ namespace BIOSDomain
 
             IntPtr dcScreen = PTCommon.ChpqPlatformSDKFun.GetDC(IntPtr.Zero);
             IntPtr dcMemory = PTCommon.ChpqPlatformSDKFun.CreateCompatibleDC(dcScreen);
-            PTCommon.ChpqPlatformSDKFun.SelectObject(dcMemory, higBmSource);
+            PTCommon.ChpqPlatformSDKFun.SelectObject(dcMemory, hBitmapSource);
 
             IntPtr dcMemory2 = PTCommon.ChpqPlatformSDKFun.CreateCompatibleDC(dcScreen);
             PTCommon.ChpqPlatformSDKFun.SelectObject(dcMemory2, hBitmapPrime);
@@ -272,7 +272,7 @@ namespace BIOSDomain
             PTCommon.ChpqPlatformSDKFun.DeleteDC(dcMemory);
             PTCommon.ChpqPlatformSDKFun.DeleteDC(dcMemory2);
             PTCommon.ChpqPlatformSDKFun.ReleaseDC(IntPtr.Zero, dcScreen);
-            PTCommon.ChpqPlatformSDKFun.DeleteObject(higBmSource);
+            PTCommon.ChpqPlatformSDKFun.DeleteObject(hBitmapSource);
             PTCommon.ChpqPlatformSDKFun.DeleteObject(hBitmapPrime);
 
 

@@ -177,7 +177,7 @@ namespace BIOSDomain
             m_log.LogTraceInMessage(GetType().ToString(), "ActivateDomain", "Started");
 
             int iResult = 0;
-            int enAddResult = 0;
+            int iAddResult = 0;
 
             Validate();
             if (ValidationSuccessful)
@@ -266,15 +266,15 @@ namespace BIOSDomain
                                 {
                                     foreach (PTUserData ptUser in m_lstPTUserData)
                                     {
-                                        enAddResult = (int) SetPTUser(enManageUserActions.Add, ptUser);
-                                        if (enAddResult == CBiosWmi.ERROR_SUCCESS)
+                                        iAddResult = (int) SetPTUser(enManageUserActions.Add, ptUser);
+                                        if (iAddResult == CBiosWmi.ERROR_SUCCESS)
                                         {
                                             m_log.LogFormatInformationMessage(GetType().ToString(), "ActivateDomain",
                                                                               "PT User '{0}' added to BIOS Domain.",
                                                                               ptUser.prop_sDisplayUserName);
                                             AddUserToOutputXML(ptUser.prop_sSID, ref xmlOutput);
                                         }
-                                        else if (enAddResult == (int)PTBiosUserReasonCodes.PT_BIOS_USER_EXISTS) // fail silently
+                                        else if (iAddResult == (int)PTBiosUserReasonCodes.PT_BIOS_USER_EXISTS) // fail silently
                                         {
                                             string sMsg = string.Format(CultureInfo.CurrentCulture,
                                                                         "PT User '{0}' already exists in BIOS Domain",
@@ -284,14 +284,14 @@ namespace BIOSDomain
                                             iResult = (iResult == CBiosWmi.ERROR_SUCCESS) ? (int)enHS_RETURN_CODES.PT_USER_ALREADY_EXIST : iResult;
                                             pbstrError = (string.IsNullOrEmpty(pbstrError)) ? sMsg : pbstrError;
                                         }
-                                        else if (enAddResult == (int)PTBiosUserReasonCodes.PT_BIOS_USE_STRUCT_FULL) // fail silently
+                                        else if (iAddResult == (int)PTBiosUserReasonCodes.PT_BIOS_USE_STRUCT_FULL) // fail silently
                                         {
                                             string sMsg = string.Format(CultureInfo.CurrentCulture,
                                                                         "PT User '{0}' not added. Max users already exist in BIOS Domain",
                                                                         ptUser.prop_sDisplayUserName);
                                             m_log.LogFormatInformationMessage(GetType().ToString(), "ActivateDomain",
                                                                               sMsg);
-                                            iResult = (iResult == CBiosWmi.ERROR_SUCCESS) ? enAddResult : iResult;
+                                            iResult = (iResult == CBiosWmi.ERROR_SUCCESS) ? iAddResult : iResult;
                                             pbstrError = (string.IsNullOrEmpty(pbstrError)) ? sMsg : pbstrError;
                                             break;
                                         }
@@ -299,10 +299,10 @@ namespace BIOSDomain
                                         {
                                             string sMsg = string.Format(CultureInfo.CurrentCulture,
                                                                         "Failed to Add User '{0}' to BIOS Domain: plAddUserResult: 0x{1:X}",
-                                                                        ptUser.prop_sDisplayUserName, enAddResult);
+                                                                        ptUser.prop_sDisplayUserName, iAddResult);
                                             m_log.LogFormatErrorMessage(GetType().ToString(), "ActivateDomain",
                                                                         sMsg);
-                                            iResult = (iResult == CBiosWmi.ERROR_SUCCESS) ? enAddResult : iResult;
+                                            iResult = (iResult == CBiosWmi.ERROR_SUCCESS) ? iAddResult : iResult;
                                             pbstrError = (string.IsNullOrEmpty(pbstrError)) ? sMsg : pbstrError;
                                         }
                                     }

@@ -169,12 +169,12 @@ namespace BIOSDomain
             
             try
             {
-                uint OSPWSize = 0;
+                uint uiSecurityStatus = 0;
                 uint legacyGetBIOSSecurityStatusResult = 0;
-                legacyGetBIOSSecurityStatusResult = m_wmi.LegacyGetBIOSSecurityStatus(ref OSPWSize);
+                legacyGetBIOSSecurityStatusResult = m_wmi.LegacyGetBIOSSecurityStatus(ref uiSecurityStatus);
                 if (legacyGetBIOSSecurityStatusResult == CBiosWmi.ERROR_SUCCESS)
                 {
-                    if ((OSPWSize & 2u) > 1)
+                    if ((uiSecurityStatus & 2u) > 1)
                     {
                         retVal = true;
                     }

@@ -150,7 +150,7 @@ namespace BIOSDomain
         {
             m_log.LogTraceInMessage(GetType().ToString(), "SetUserInput", "Started");
             int Res = 0;
-            int retByte = 0;
+            int iUserResult = 0;
             string sErrText;
             
             Validate();
@@ -175,26 +175,26 @@ namespace BIOSDomain
 
                             foreach (PTUserData ptUser in m_lstPTUserData)
                             {
-                                retByte = (int)SetPTUser(enManageUserActions.AddUser, ptUser);
-                                if (retByte == 0)
+                                iUserResult = (int)SetPTUser(enManageUserActions.AddUser, ptUser);
+                                if (iUserResult == 0)
                                 {
                                     m_log.LogFormatInformationMessage(GetType().ToString(), "SetUserInput", "PT User '{0}' added to BIOS Domain", ptUser.prop_sDisplayUserName);
                                 }
-                                else if ((uint)retByte == (uint)PTBiosUserReasonCodes.PT_BIOS_USER_EXISTS)
+                                else if ((uint)iUserResult == (uint)PTBiosUserReasonCodes.PT_BIOS_USER_EXISTS)
                                 {
                                     m_log.LogFormatInformationMessage(GetType().ToString(), "SetUserInput", "PT User '{0}' already exists in BIOS Domain", ptUser.prop_sDisplayUserName);
                                     Res = (Res == 0) ? (int)enHS_RETURN_CODES.PT_USER_ALREADY_EXIST : Res;
                                 }
-                                else if ((uint)retByte == (uint)PTBiosUserReasonCodes.PT_BIOS_USE_STRUCT_FULL)
+                                else if ((uint)iUserResult == (uint)PTBiosUserReasonCodes.PT_BIOS_USE_STRUCT_FULL)
                                 {
                                     m_log.LogFormatErrorMessage(GetType().ToString(), "SetUserInput", "PT User '{0}' not added. Max users already exist in BIOS Domain", ptUser.prop_sDisplayUserName);
-                                    Res = (Res == 0) ? retByte : Res;
+                                    Res = (Res == 0) ? iUserResult : Res;
                                 }
                                 else
                                 {
                                     m_log.LogFormatErrorMessage(GetType().ToString(), "SetUserInput",
-                                        "Failed to Add User '{0}' to BIOS Domain: plAddUserResult: 0x{1:X}", ptUser.prop_sDisplayUserName, retByte);
-                                    Res = (Res == 0) ? retByte : Res;
+                                        "Failed to Add User '{0}' to BIOS Domain: plAddUserResult: 0x{1:X}", ptUser.prop_sDisplayUserName, iUserResult);
+                                    Res = (Res == 0) ? iUserResult : Res;
                                 }
                             }
                         }
@@ -207,12 +207,12 @@ namespace BIOSDomain
                     case "edituser":
                         foreach (PTUserData ptUser in m_lstPTUserData)
                         {
-                            retByte = (int)SetPTUser(enManageUserActions.EditUser, ptUser);
-                            if (retByte == 0)
+                            iUserResult = (int)SetPTUser(enManageUserActions.EditUser, ptUser);
+                            if (iUserResult == 0)
                             {
                                 m_log.LogFormatInformationMessage(GetType().ToString(), "SetUserInput", "PT User '{0}' edited in BIOS Domain", ptUser.prop_sDisplayUserName);
                             }
-                            else if ((uint)retByte == (uint)PTBiosUserReasonCodes.PT_BIOS_USER_NOT_EXISTS)
+                            else if ((uint)iUserResult == (uint)PTBiosUserReasonCodes.PT_BIOS_USER_NOT_EXISTS)
                             {
                                 sErrText = string.Format("PT User '{0}' does not exist in BIOS  Domain. Edit failed.", ptUser.prop_sDisplayUserName);
                                 m_log.LogFormatInformationMessage(GetType().ToString(), "SetUserInput", sErrText);
@@ -221,9 +221,9 @@ namespace BIOSDomain
                             }
                             else
                             {
-                                sErrText = string.Format("Failed to Edit User '{0}' to BIOS Domain: plAddUserResult: 0x{1:X}", ptUser.prop_sDisplayUserName, retByte);
+                                sErrText = string.Format("Failed to Edit User '{0}' to BIOS Domain: plAddUserResult: 0x{1:X}", ptUser.prop_sDisplayUserName, iUserResult);
                                 m_log.LogFormatErrorMessage(GetType().ToString(), "SetUserInput", sErrText);
-                                Res = (Res == 0) ? retByte : Res;
+                                Res = (Res == 0) ? iUserResult : Res;
                                 pbstrError = (string.IsNullOrEmpty(pbstrError)) ? sErrText : pbstrError;
                             }
                         }
@@ -232,12 +232,12 @@ namespace BIOSDomain
                     case "removeuser":
                         foreach (PTUserData ptUser in m_lstPTUserData)
                         {
-                            retByte = (int)SetPTUser(enManageUserActions.RemoveUser, ptUser);
-                            if (retByte == 0)
+                            iUserResult = (int)SetPTUser(enManageUserActions.RemoveUser, ptUser);
+                            if (iUserResult == 0)
                             {
                                 m_log.LogFormatInformationMessage(GetType().ToString(), "SetUserInput", "PT User '{0}' removed from BIOS Domain", ptUser.prop_sDisplayUserName);
                             }
-                            else if ((uint)retByte == (uint)PTBiosUserReasonCodes.PT_BIOS_USER_NOT_EXISTS)
+                            else if ((uint)iUserResult == (uint)PTBiosUserReasonCodes.PT_BIOS_USER_NOT_EXISTS)
                             {
                                 m_log.LogFormatInformationMessage(GetType().ToString(), "SetUserInput", "PT User '{0}' does not exist in BIOS Domain.  Remove failed.", ptUser.prop_sDisplayUserName);
                                 Res = (Res == 0) ? (int)enHS_RETURN_CODES.PT_USER_DOES_NOT_EXIST : Res;
@@ -245,8 +245,8 @@ namespace BIOSDomain
                             else
                             {
                                 m_log.LogFormatErrorMessage(GetType().ToString(), "SetUserInput",
-                                    "Failed to Remove User '{0}' to BIOS Domain: plAddUserResult: 0x{1:X}", ptUser.prop_sDisplayUserName, retByte);
-                                Res = (Res == 0) ? retByte : Res;
+                                    "Failed to Remove User '{0}' to BIOS Domain: plAddUserResult: 0x{1:X}", ptUser.prop_sDisplayUserName, iUserResult);
+                                Res = (Res == 0) ? iUserResult : Res;
                             }
                         }
                         break;

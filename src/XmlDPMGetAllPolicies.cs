@@ -545,28 +545,28 @@ namespace BIOSDomain
                     iStatus = SetDefaultHPSpareKey();
                 }
 
-                XmlNode domainKeyOverrideNode = m_xDoc.SelectSingleNode(DpmBiosHPSpareKeyPolicyStatusXpath, NSMgr);
-                if (domainKeyOverrideNode != null)
+                XmlNode spareKeyStatusNode = m_xDoc.SelectSingleNode(DpmBiosHPSpareKeyPolicyStatusXpath, NSMgr);
+                if (spareKeyStatusNode != null)
                 {
                     if (prop_bHPSpareKeyStatePolicy == true)
                     {
-                        domainKeyOverrideNode.InnerText = enSarmOverrideValue.Enabled.ToString();
+                        spareKeyStatusNode.InnerText = enSarmOverrideValue.Enabled.ToString();
                     }
                     else
                     {
-                        domainKeyOverrideNode.InnerText = enSarmOverrideValue.Disabled.ToString();
+                        spareKeyStatusNode.InnerText = enSarmOverrideValue.Disabled.ToString();
                     }
                 }
-                XmlNode assertedNode = m_xDoc.SelectSingleNode(DpmBiosHpSpareKeyOverrideXpath, NSMgr);
-                if (assertedNode != null)
+                XmlNode spareKeyOverrideNode = m_xDoc.SelectSingleNode(DpmBiosHpSpareKeyOverrideXpath, NSMgr);
+                if (spareKeyOverrideNode != null)
                 {
                     if (prop_bHPSpareKeyOverridePolicy == true)
                     {
-                        assertedNode.InnerText = enSarmOverrideValue.Enabled.ToString();
+                        spareKeyOverrideNode.InnerText = enSarmOverrideValue.Enabled.ToString();
                     }
                     else
                     {
-                        assertedNode.InnerText = enSarmOverrideValue.Disabled.ToString();
+                        spareKeyOverrideNode.InnerText = enSarmOverrideValue.Disabled.ToString();
                     }
                 }
             }
@@ -579,9 +579,9 @@ namespace BIOSDomain
             m_log.LogTraceInMessage(this.GetType().ToString(), "GetDomainPolicy", "Started");
             int iStatus = 0xFF;
 
-            byte[] aptr = null;
+            byte[] abySystemPolicy = null;
 
-            iStatus = (int)m_wmi.GetSystemPolicy(out aptr);
+            iStatus = (int)m_wmi.GetSystemPolicy(out abySystemPolicy);
 
             m_log.LogFormatInformationMessage(this.GetType().ToString(), "GetDomainPolicy", "m_wmi.GetSystemPolicy returns 0x{0:X}", iStatus);
 
@@ -591,25 +591,25 @@ namespace BIOSDomain
                 iStatus = SetDefaultDomainPolicy();
                 if (iStatus == 0)
                 {
-                    iStatus = (int)m_wmi.GetSystemPolicy(out aptr);
+                    iStatus = (int)m_wmi.GetSystemPolicy(out abySystemPolicy);
                 }
             }
 
             if (iStatus == 0)
             {
-                SetXMLSSOStatus(aptr);
+                SetXMLSSOStatus(abySystemPolicy);
             }
 
-            XmlNode domainKeyOverrideNode = m_xDoc.SelectSingleNode(DpmBiosHpSpareKeyOverrideXpath, NSMgr);
-            if (domainKeyOverrideNode != null)
+            XmlNode spareKeyOverrideNode = m_xDoc.SelectSingleNode(DpmBiosHpSpareKeyOverrideXpath, NSMgr);
+            if (spareKeyOverrideNode != null)
             {
                 if (prop_bHPSpareKeyOverridePolicy == true)
                 {
-                    domainKeyOverrideNode.InnerText = enSarmOverrideValue.Enabled.ToString();
+                    spareKeyOverrideNode.InnerText = enSarmOverrideValue.Enabled.ToString();
                 }
                 else
                 {
-                    domainKeyOverrideNode.InnerText = enSarmOverrideValue.Disabled.ToString();
+                    spareKeyOverrideNode.InnerText = enSarmOverrideValue.Disabled.ToString();
                 }
             }
             m_log.LogTraceOutMessage(this.GetType().ToString(), "GetDomainPolicy", "Completed " + iStatus.ToString("X"));
