@@ -28,8 +28,6 @@ namespace BIOSDomain
 
         #region Constructor
 
-        #region Constructor
-
         /// <summary>
         /// BIOS domain constructor.
         ///  - Validates the passed XmlDocument and extracts domain, SpareKey and user data
@@ -51,7 +49,6 @@ namespace BIOSDomain
             base.ExtractSpareKeyData();
             base.ExtractUserData(false);
         }
-        #endregion
 
         /// <summary>
         /// Initializes logging, policy and WMI access and validates the input XML

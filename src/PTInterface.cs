@@ -287,7 +287,7 @@ namespace BIOSDomain
         PT_INVALID_MFR_RULE = 11,
         PT_INVALID_XML = -2130771712,
         PT_NO_AUTH_STATUS_DOMAIN = 13,
-        PT_WIZ_BACK_BUTTON_PRESSED = 14,    //Dev Note 2.1 : Could be eliminated, if later usage is removed.
+        PT_WIZ_BACK_BUTTON_PRESSED = 14,    // Could be eliminated, if later usage is removed.
         PT_WIZ_NEXT_BUTTON_PRESSED = 15,
         PT_WIZ_CANCEL_BUTTON_PRESSED = 16,
         PT_INVALID_HP_SIGNATURE = 17,
@@ -311,7 +311,6 @@ namespace BIOSDomain
         PT_USER_DOES_NOT_EXIST = 33,
         PT_DEACTIVATION_IN_PROGRESS = 34,
 
-        //Dev Note 3.1 
         // This should be unused, as we should only return codes that are supported. If all domains support something, it should be in base capabilities.
         PT_COMMAND_NOT_SUPPORTED = -2130771711,
 
@@ -335,7 +334,6 @@ namespace BIOSDomain
         PT_BAD_COPY = 52,		// Hostservices tampered
         PT_INTERNAL_COPY = 53,		// Internal hostservices binaries (such as support builds)
 
-        //Dev Note 4.3 
         // This is new for 3.5.  It won't exist before.  
         PT_UNKNOWN = 255,	// Internal error, unknown status or return code received
 
