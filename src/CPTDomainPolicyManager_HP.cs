@@ -35,6 +35,8 @@ namespace BIOSDomain
 
 		static CPTDomainPolicyManager_HP()
 		{
+			// the system's start: Environment.TickCount counts the milliseconds since it
+			s_timeSinceStart = DateTime.Now.AddMilliseconds(-(uint)Environment.TickCount);
 		}
 
 		public CPTDomainPolicyManager_HP()
@@ -201,10 +203,9 @@ namespace BIOSDomain
 
 			int iMsToWait = 0;
 
-			if (AINT_GOT_CAPS_YET == s_iCapsGot)
+			if (AINT_GOT_CAPS_YET == Interlocked.CompareExchange(ref s_iCapsGot, GOT_CAPS_ALREADY, AINT_GOT_CAPS_YET))
 			{
 				// Let's get the capabilities in the background
-				Interlocked.Exchange(ref s_iCapsGot, GOT_CAPS_ALREADY);
 				TimeSpan tsSinceStart = DateTime.Now - s_timeSinceStart;
 				if ((iMsToWait = MAX_WAIT_DURATION_AT_BOOT - (int) tsSinceStart.TotalMilliseconds) < 0) 
 				{

@@ -67,7 +67,8 @@ namespace BIOSDomain
             }
             catch (Exception)
             {
-                m_log.LogCriticalMessage(this.GetType().ToString(), "DoInit", "Unable to communicate with System BIOS");
+                if (m_log != null)
+                    m_log.LogCriticalMessage(this.GetType().ToString(), "DoInit", "Unable to communicate with System BIOS");
                 throw new ChpqException("Unable to communicate with System BIOS");
             }
 

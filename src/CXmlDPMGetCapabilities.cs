@@ -87,7 +87,8 @@ namespace BIOSDomain
             }
             catch (Exception)
             {
-                m_log.LogCriticalMessage(this.GetType().ToString(), "DoInit", "Unable to communicate with System BIOS");
+                if (null != m_log)
+                    m_log.LogCriticalMessage(this.GetType().ToString(), "DoInit", "Unable to communicate with System BIOS");
                 throw new ChpqException("Unable to communicate with System BIOS");
             }
 
@@ -141,7 +142,6 @@ namespace BIOSDomain
                         }
                         if (this.Validate())
                         {
-                            hResult = 0;
                             m_log.LogInformationMessage(this.GetType().ToString(), "GetCapabilities", "XML is Validated");
 
                             if (this.prop_bSaveXML)
@@ -164,6 +164,7 @@ namespace BIOSDomain
                 {
                     string sErrorMessage = "Exception: occurred" + e.Message;
                     m_log.LogErrorMessage(this.GetType().ToString(), "GetCapabilities", sErrorMessage);
+                    hResult = (int)enHS_RETURN_CODES.PT_EXCEPTION;
                 }
             }
 

@@ -111,7 +111,8 @@ namespace BIOSDomain
             }
             catch (Exception)
             {
-                m_log.LogCriticalMessage(this.GetType().ToString(), "DoInit", "Unable to communicate with System BIOS");
+                if (null != m_log)
+                    m_log.LogCriticalMessage(this.GetType().ToString(), "DoInit", "Unable to communicate with System BIOS");
                 throw new ChpqException("Unable to communicate with System BIOS");
             }
             

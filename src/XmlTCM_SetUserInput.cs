@@ -79,7 +79,7 @@ namespace BIOSDomain
             }
             catch (Exception)
             {
-                m_log.LogCriticalMessage(GetType().ToString(), "DoInit", "Unable to communicate with System BIOS");
+                if (m_log != null) { m_log.LogCriticalMessage(GetType().ToString(), "DoInit", "Unable to communicate with System BIOS"); }
                 throw new ChpqException("Unable to communicate with System BIOS");
             }
 

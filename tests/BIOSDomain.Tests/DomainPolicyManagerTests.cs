@@ -1,3 +1,4 @@
+using System;
 using System.Diagnostics;
 using System.Linq;
 using System.Threading;
@@ -65,12 +66,14 @@ namespace BIOSDomain.Tests
             Assert.Equal(0, Get(enPTANCommand_HP.eDPM_GET_CAPABILITES, out oOutput, out sError));
             Assert.Equal("1024", PublicKeySize(oOutput));
 
+            // the refresh waits until four minutes after the system's start
+            long lWaitMs = 10000 + Math.Max(0, 240000 - (uint)Environment.TickCount);
             Stopwatch sw = Stopwatch.StartNew();
             do
             {
                 Thread.Sleep(100);
                 Get(enPTANCommand_HP.eDPM_GET_CAPABILITES, out oOutput, out sError);
-            } while (PublicKeySize(oOutput) == "1024" && sw.ElapsedMilliseconds < 10000);
+            } while (PublicKeySize(oOutput) == "1024" && sw.ElapsedMilliseconds < lWaitMs);
             Assert.Equal(new[] { "Password", "SmartCard", "SpareKey 2.0" }, Tokens(oOutput));
             Assert.Equal("2048", PublicKeySize(oOutput));
         }
