@@ -124,7 +124,7 @@ namespace BIOSDomain
 							{
 								m_log.LogInformationMessage(GetType().ToString(), "Set", "Processing Command: eDA_SET_USER");
 								CXmlDA_SetUserInput daSetUserInput = new CXmlDA_SetUserInput(LoadInput(ovarInput));
-								plResult = daSetUserInput.SetUserInput(pbstrError);
+								plResult = daSetUserInput.SetUserInput(ref pbstrError);
 							}
 							catch (Exception e)
 							{

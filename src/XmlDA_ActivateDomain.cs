@@ -98,7 +98,8 @@ namespace BIOSDomain
             }
             catch (Exception)
             {
-                m_log.LogCriticalMessage(GetType().ToString(), "DoLocalInit", "Unable to communicate with System BIOS");
+                if (m_log != null)
+                    m_log.LogCriticalMessage(GetType().ToString(), "DoLocalInit", "Unable to communicate with System BIOS");
                 throw new ChpqException("Unable to communicate with System BIOS");
             }
 
@@ -149,7 +150,7 @@ namespace BIOSDomain
                                                       "No value passed for OneStepLogonPolicy command.  Setting to empty string.");
                     m_sOneStepLogonPolicyCommand = string.Empty;
                 }
-                XmlNode sarmOverridePolicyNode = m_xDoc.SelectSingleNode(OneStepLogonPolicyXpath, NSMgr);
+                XmlNode sarmOverridePolicyNode = m_xDoc.SelectSingleNode(DpmBiosHpSpareKeyOverrideXpath, NSMgr);
                 if (sarmOverridePolicyNode != null)
                 {
                     m_sSARMOverrideCommand = sarmOverridePolicyNode.InnerText;
@@ -550,7 +551,7 @@ namespace BIOSDomain
                                 dwFirstError = (dwFirstError == CBiosWmi.ERROR_SUCCESS) ? dwResult : dwFirstError;
                             }
                         }
-                        dwResult = (dwFirstError == CBiosWmi.ERROR_SUCCESS) ? dwResult : dwFirstError;
+                        dwResult = (dwFirstError == CBiosWmi.ERROR_SUCCESS) ? CBiosWmi.ERROR_SUCCESS : dwFirstError;
                     }
                     else
                     {

@@ -105,7 +105,8 @@ namespace BIOSDomain
             }
             catch (Exception)
             {
-                m_log.LogCriticalMessage(GetType().ToString(), "DoInit", "Unable to communicate with System BIOS");
+                if (m_log != null)
+                    m_log.LogCriticalMessage(GetType().ToString(), "DoInit", "Unable to communicate with System BIOS");
                 throw new ChpqException("Unable to communicate with System BIOS");
             }
 
@@ -194,7 +195,7 @@ namespace BIOSDomain
         {
             m_log.LogTraceInMessage(GetType().ToString(), "GetAllInfo", "Started " + bIsProcessElevated);
 
-            int piRet = CBiosWmi.ERROR_SUCCESS;
+            int piRet = (int)enHS_RETURN_CODES.PT_UNKNOWN;
 
             if(GetAllInfoOutputDefault())
             {

@@ -12,8 +12,8 @@ namespace BIOSDomain
     {
         #region Private members =========================================================
 
-        private string m_sDomainName;
-        private string m_sActivationCommand;
+        private string m_sDomainName = string.Empty;
+        private string m_sActivationCommand = string.Empty;
 
         #endregion
 
@@ -146,7 +146,7 @@ namespace BIOSDomain
 
         #region SetUserInput- do the specified action =========================================================
 
-        public int SetUserInput(string pbstrError)
+        public int SetUserInput(ref string pbstrError)
         {
             m_log.LogTraceInMessage(GetType().ToString(), "SetUserInput", "Started");
             int Res = 0;
@@ -332,6 +332,7 @@ namespace BIOSDomain
             {
                 // log unhandled exception
                 m_log.LogErrorMessage(GetType().ToString(), "DeleteAllBIOSUsers", "Error: " + Ex.Message);
+                RetCode = (uint)enHS_RETURN_CODES.PT_EXCEPTION;
             }
             finally
             {

@@ -95,6 +95,11 @@ namespace BIOSDomain.Tests
             Assert.Null(Bios().SelectSingleNode("/BIOS/User[@SID='S-1-5-21-7-1001']"));
             Assert.Equal((int)enHS_RETURN_CODES.PT_USER_DOES_NOT_EXIST, Set(SetUser("removeuser", Alice)));
             Assert.Equal(2, Bios().SelectNodes("/BIOS/User").Count);
+
+            object oOutput;
+            string sError;
+            Assert.Equal((int)enHS_RETURN_CODES.PT_USER_DOES_NOT_EXIST, Set(enPTANCommand_HP.eDA_SET_USER, SetUser("edituser", Alice), out oOutput, out sError));
+            Assert.Contains("does not exist", sError);
         }
 
         [Fact]
@@ -133,6 +138,8 @@ namespace BIOSDomain.Tests
             Assert.Equal(sBefore, Bios().OuterXml);
 
             Assert.Equal((int)enHS_RETURN_CODES.PT_INVALID_COMMAND, Set(SetUser("renameuser", Alice)));
+            Assert.Equal((int)enHS_RETURN_CODES.PT_INVALID_XML, Set(enPTANCommand_HP.eDA_SET_USER, SetUser("adduser", Alice).Replace("<ActivationCommand>adduser</ActivationCommand>", string.Empty), out oOutput, out sError));
+            Assert.Contains("ActivationCommand", sError);
             Assert.Equal((int)enHS_RETURN_CODES.PT_INVALID_COMMAND, Set(enPTANCommand_HP.eDPM_SET_ALL_POLICIES, SetUser("adduser", Bob), out oOutput, out sError));
             Assert.Equal(sBefore, Bios().OuterXml);
         }
