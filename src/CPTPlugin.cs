@@ -88,6 +88,10 @@ namespace BIOSDomain
 			}
 
             log.LogTraceOutMessage("BIOSDomain", "RegisterWithDPHost", "Completed with " + hsRC.ToString());
+			if (hsRC != enHS_RETURN_CODES.PT_OK)
+			{
+				throw new HpProtectTools.PTCommon.ChpqException("Registering BIOS Domain failed with " + hsRC.ToString());
+			}
 		}
 
 		private static enHS_RETURN_CODES RegisterInterfaceWithDPHost(CPTLog log, RegistryKey keyBase, string sSubKey, string sDefaultValueData)
@@ -105,8 +109,8 @@ namespace BIOSDomain
 				}
 				else
 				{
-					hsRC = enHS_RETURN_CODES.PT_OK;
-					log.LogFormatInformationMessage( "BIOSDomain", "RegisterInterfaceWithDPHost", "BIOS Domain interface '{0}' already registered.", sSubKey );
+					hsRC = enHS_RETURN_CODES.PT_EXCEPTION;
+					log.LogFormatErrorMessage( "BIOSDomain", "RegisterInterfaceWithDPHost", "Could not open/create reg key: {0}", sSubKey );
 				}
 			}
 			catch ( Exception e )

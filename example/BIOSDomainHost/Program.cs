@@ -17,7 +17,15 @@ namespace BIOSDomainHost
         {
             if (args.Length == 1 && args[0] == "register")
             {
-                CPTPlugin.RegisterWithDPHost(typeof(CPTPlugin));
+                try
+                {
+                    CPTPlugin.RegisterWithDPHost(typeof(CPTPlugin));
+                }
+                catch (Exception e)
+                {
+                    Console.WriteLine("not registered: {0}", e.Message);
+                    return 1;
+                }
                 Console.WriteLine("registered");
                 return 0;
             }

@@ -44,9 +44,9 @@ namespace BIOSDomain.Tests
         }
 
         [Fact]
-        public void RegisterWithoutProgramFilesWritesNothing()
+        public void RegisterWithoutProgramFilesFailsAndWritesNothing()
         {
-            Register(null);
+            Assert.Throws<HpProtectTools.PTCommon.ChpqException>(() => Register(null));
 
             using (RegistryKey key = Registry.LocalMachine.OpenSubKey(BaseKey))
             {
