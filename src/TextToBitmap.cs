@@ -76,6 +76,11 @@ namespace BIOSDomain
                     log.LogErrorMessage(typeof(CTextToBitmap).ToString(), "ConvertTextToBitmapArray", "Exception occurred " + ex.Message);
                     break;
                 }
+                finally
+                {
+                    if (bout != null)
+                        bout.Dispose();
+                }
 
                 if ((bResult != null) && (bResult.Length > MAXBYTELENGTH))
                 {
@@ -139,6 +144,7 @@ namespace BIOSDomain
 
 
                 graphicsBMSource.Dispose();
+                aFont.Dispose();
 
 
                 //Rendering to Memory Bitmap doesn't allow HBITMAP sample
