@@ -551,7 +551,7 @@ namespace BIOSDomain
                                 dwFirstError = (dwFirstError == CBiosWmi.ERROR_SUCCESS) ? dwResult : dwFirstError;
                             }
                         }
-                        dwResult = (dwFirstError == CBiosWmi.ERROR_SUCCESS) ? CBiosWmi.ERROR_SUCCESS : dwFirstError;
+                        dwResult = dwFirstError;
                     }
                     else
                     {
